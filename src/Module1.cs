@@ -1,0 +1,1929 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Management;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using Amazon;
+using Amazon.DynamoDBv2;
+using Amazon.DynamoDBv2.DocumentModel;
+using Amazon.DynamoDBv2.Model;
+using Amazon.Extensions.CognitoAuthentication;
+using Amazon.S3;
+using Amazon.S3.Model;
+using Newtonsoft.Json;
+
+internal partial class Module1 {
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    [FixedAddressValueType]
+    internal static unsafe void* lockHandle;
+    [FixedAddressValueType]
+    internal static int lockRefCount;
+    [FixedAddressValueType]
+    internal static uint __exit_list_size_app_domain;
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    [FixedAddressValueType]
+    internal static b.Progress vtablesProgress;
+    [FixedAddressValueType]
+    internal static int uninitializeDone;
+    [FixedAddressValueType]
+    internal static b.Progress nativeProgress;
+    [FixedAddressValueType]
+    internal static int uninitializeRegistered;
+    [FixedAddressValueType]
+    internal static b.Progress perProcessProgress;
+    [FixedAddressValueType]
+    internal static bool isDefaultDomain;
+    [FixedAddressValueType]
+    internal static b.Progress perAppDomainProgress;
+    [System.Runtime.InteropServices.DllImport("KERNEL32.dll", CallingConvention=CallingConvention.StdCall, SetLastError=false)]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [SuppressUnmanagedCodeSecurity]
+    [System.Security.SecurityCritical]
+    public unsafe extern static void * DecodePointer(
+        void * _Ptr);
+    [System.Runtime.InteropServices.DllImport("KERNEL32.dll", CallingConvention=CallingConvention.StdCall, SetLastError=false)]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [SuppressUnmanagedCodeSecurity]
+    [System.Security.SecurityCritical]
+    public unsafe extern static void * EncodePointer(
+        void * _Ptr);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void _invalid_parameter_noinfo_noreturn();
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe int WideCharToMultiByte(
+        uint p0,
+        uint p1,
+        char * p2,
+        int p3,
+        sbyte * p4,
+        int p5,
+        sbyte * p6,
+        int * p7);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void _CxxThrowException(
+        void * p0,
+        _s__ThrowInfo * p1);
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void * NewArray(
+        uint p0);
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void delete(
+        void * p0,
+        uint p1);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void __std_exception_copy(
+        __std_exception_data * p0,
+        __std_exception_data * p1);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void py(
+        sbyte * p0);
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void * @new(
+        uint p0);
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void DeleteArray(
+        void * p0,
+        uint p1);
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void DeleteArray(
+        void * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void __std_exception_destroy(
+        __std_exception_data * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static int __CxxQueryExceptionSize();
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe int __CxxDetectRethrow(
+        void * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void __CxxUnregisterExceptionObject(
+        void * p0,
+        int p1);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe int __CxxExceptionFilter(
+        void * p0,
+        void * p1,
+        int p2,
+        void * p3);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe int __CxxRegisterExceptionObject(
+        void * p0,
+        void * p1);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe std.ag * qa(
+        std.ag * p0,
+        sbyte * p1,
+        long p2);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void qb(
+        std.ag * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void qc(
+        std.ah * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void qd(
+        std.ai * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe std.ag * qe(
+        std.ag * p0,
+        std.ai * p1,
+        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool p2,
+        int p3);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe std.ah * qf(
+        std.ah * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe sbyte * qg(
+        std.ai * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void qh(
+        std.ai * p0,
+        sbyte * p1,
+        sbyte * p2,
+        sbyte * p3);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe sbyte * qi(
+        std.ai * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void qj(
+        std.ai * p0,
+        sbyte * p1,
+        sbyte * p2,
+        sbyte * p3);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void qk(
+        std.ai * p0,
+        int p1);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe sbyte * ql(
+        std.ai * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe sbyte * qm(
+        std.ai * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe sbyte * qn(
+        std.ai * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe sbyte * qo(
+        std.ai * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void qh(
+        std.ai * p0,
+        sbyte * p1,
+        sbyte * p2);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe std.ai * qp(
+        std.ai * p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void curl_easy_cleanup(
+        void* p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe sbyte* curl_easy_strerror(
+        CURLcode p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void* curl_easy_init();
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void curl_global_cleanup();
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static CURLcode curl_global_init(
+        int p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe CURLcode curl_easy_perform(
+        void* p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void qq(
+        sbyte * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void * memmove(
+        void * p0,
+        void * p1,
+        uint p2);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe int __FrameUnwindFilter(
+        _EXCEPTION_POINTERS * p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void ** __current_exception_context();
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void terminate();
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void ** __current_exception();
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static unsafe void * _getFiberPtrId();
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void _cexit();
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void Sleep(
+        uint p0);
+    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void abort();
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void __security_init_cookie();
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void _Init_thread_wait_v2();
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void _Init_thread_notify();
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void _Init_thread_unlock();
+    [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
+    [SuppressUnmanagedCodeSecurity]
+    extern internal static void _Init_thread_lock();
+    /// <summary>
+    /// MrUser layout used throughout: byte 0 is the server flag, 4 the region, 16 the string passed
+    /// to GetCognitoAWSCredentials, 20 the company, 24 the device id, 28 the last error, 32 the
+    /// Cognito user, 36 the login flag, 40 the server type, 44 the server instance, 56 the server
+    /// info, 60 the DynamoDB client, 64 the "mrapp" table and 68 the "mrcat" table. Each object
+    /// field holds a GCHandle stored as an int.
+    /// </summary>
+    internal unsafe static Amazon.CognitoIdentity.CognitoAWSCredentials GetAwsCredentials(MrUser* p)
+    {
+        return GetCognitoUser((ad*)((byte*)p + 32)).GetCognitoAWSCredentials(GetString((af*)((byte*)p + 16)), GetRegion((ae*)((byte*)p + 4)));
+    }
+    internal unsafe static string GetDeviceId(MrUser* p)
+    {
+        return GetString((af*)((byte*)p + 24));
+    }
+    [SecuritySafeCritical]
+    internal unsafe static Amazon.Extensions.CognitoAuthentication.CognitoUser GetCognitoUser(ad* p)
+    {
+        // The int at p is a GCHandle value. Converting it back only works while that handle has
+        // not been freed.
+        return (CognitoUser)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [SecurityCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal unsafe static ad* SetCognitoUser(ad* p, Amazon.Extensions.CognitoAuthentication.CognitoUser t)
+    {
+        // Replaces the handle's target in place; the handle value stored at p stays the same.
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Target = t;
+        return p;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static RegionEndpoint GetRegion(ae* p)
+    {
+        return (RegionEndpoint)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static string GetString(af* p)
+    {
+        return (string)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static af* SetString(af* p, string t)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Target = t;
+        return p;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeString(af* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        // The handle is freed and the slot zeroed, so a later read of this field finds 0 instead
+        // of a freed handle.
+        handle.Free();
+        *(int*)p = 0;
+    }
+    internal unsafe static void DeleteCharBuffer(msclr.interop.details.v* p)
+    {
+        DeleteArray((void*)*(int*)p);
+    }
+    internal unsafe static void DestroyAllocator(std.aj* p)
+    {}
+    internal unsafe static void DestroyStringBuffer(std.ak._Bxty* p)
+    {}
+    /// <summary>
+    /// Reports 2147483647 as the largest size, which keeps lengths within the positive int range
+    /// used by the offset fields.
+    /// </summary>
+    internal unsafe static uint MaxStringSize(std.u* p)
+    {
+        return 2147483647U;
+    }
+    internal unsafe static sbyte* AllocateChars(std.am* p, uint _Count)
+    {
+        // A zero count yields null without allocating. Counts of 4096 bytes or more go through the
+        // aligned path, and smaller counts use plain @new. The two kinds must therefore be
+        // released by matching routines.
+        return (sbyte*)(_Count == 0U ? null : _Count >= 4096U ? AllocateAligned(_Count) : @new(_Count));
+    }
+    internal unsafe static void* AllocateAligned(uint _Bytes)
+    {
+        // 35 spare bytes cover the worst-case 31 bytes of alignment padding plus the 4-byte slot
+        // for the raw pointer.
+        uint _Block_size = _Bytes + 35U;
+        // The unsigned addition wraps for requests near uint.MaxValue. A sum no larger than the
+        // input means overflow, and hp() is called instead of allocating too little.
+        if (_Block_size <= _Bytes)
+        {
+            hp();
+        }
+        
+        void* _Ptr = @new(_Block_size);
+        if (_Ptr != null)
+        {
+            // Rounds up to a multiple of 32. For example, raw 0x1000 gives (0x1023 & ~31) =
+            // 0x1020, and the raw pointer is saved at 0x101C. Adding 35 before masking always
+            // leaves at least 4 bytes below the result.
+            void* _Ptr2 = (void*)(((uint)_Ptr + 35U) & 4294967264U);
+            *(int*)((byte*)_Ptr2 - 4) = (int)_Ptr;
+            return _Ptr2;
+        }
+        
+        // A null result from @new ends in _invalid_parameter_noinfo_noreturn; the null return
+        // after it is only there to satisfy the signature.
+        _invalid_parameter_noinfo_noreturn();
+        return null;
+    }
+    /// <summary>
+    /// Returns one named value for the caller. Unknown names return defData unchanged. IsLoginOk
+    /// yields "Ok" or "Error", and IsServer yields "True" or "False".
+    /// </summary>
+    internal unsafe static string GetData(MrUser* p, string data, string defData)
+    {
+        if (data == "Empresa")
+        {
+            return GetString((af*)((byte*)p + 20));
+        }
+        else if (data == "Version")
+        {
+            return "EasyServer_master_2025-06_7a2d0d2.22(2025/06/05 20:30:15)_PROD";
+        }
+        else if (data == "DispId")
+        {
+            return GetDeviceId((MrUser*)p);
+        }
+        else if (data == "ServerUrl")
+        {
+            return GetServerUrl((MrUser*)p);
+        }
+        else if (data == "ServerList")
+        {
+            return GetServerList((MrUser*)p);
+        }
+        else if (data == "IsLoginOk")
+        {
+            return *((byte*)p + 36) != 0 ? "Ok" : "Error";
+        }
+        else if (data == "LastError")
+        {
+            return GetString((af*)((byte*)p + 28));
+        }
+        else if (data == "IsServer")
+        {
+            return *(byte*)p != 0 ? "True" : "False";
+        }
+        else
+        {
+            return defData;
+        }
+    }
+    /// <summary>
+    /// Creates the client and both tables on first use, so every item call can rely on them. The
+    /// check is on the client only, so the tables are loaded exactly when the client is created.
+    /// </summary>
+    internal unsafe static void EnsureDynamoDb(MrUser* p)
+    {
+        if (GetDynamoDbClient((x*)((byte*)p + 60)) == null)
+        {
+            SetDynamoDbClient((x*)((byte*)p + 60), new AmazonDynamoDBClient(GetAwsCredentials((MrUser*)p), GetRegion((ae*)((byte*)p + 4))));
+            SetTable((w*)((byte*)p + 64), Table.LoadTable(GetDynamoDbClient((x*)((byte*)p + 60)), "mrapp"));
+            SetTable((w*)((byte*)p + 68), Table.LoadTable(GetDynamoDbClient((x*)((byte*)p + 60)), "mrcat"));
+        }
+    }
+    /// <summary>
+    /// Unlike PutItem, this write fails when an item with the same "pk" already exists, instead of
+    /// overwriting it.
+    /// </summary>
+    internal unsafe static string InsertItem(MrUser* p, string jSon)
+    {
+        try
+        {
+            EnsureDynamoDb((MrUser*)p);
+            Document item4 = Document.FromJson(jSon);
+            PutItemOperationConfig putItemOperationConfig8 = new PutItemOperationConfig();
+            Expression val12 = new Expression();
+            val12.ExpressionStatement = "attribute_not_exists(#ID)";
+            val12.ExpressionAttributeNames = new Dictionary<string, string>();
+            val12.ExpressionAttributeNames.Add("#ID", "pk");
+            putItemOperationConfig8.ConditionalExpression = val12;
+            Document val13 = GetTable((w*)((byte*)p + 64)).PutItem(item4, putItemOperationConfig8);
+            return "Ok";
+        }
+        catch (ConditionalCheckFailedException)
+        {
+            // A rejected condition means the key already exists, and the caller gets a fixed
+            // Spanish message instead of the exception text.
+            return "El elemento ya existe y no puede ser sobrescrito.";
+        }
+        catch (System.Exception ex15)
+        {
+            return ex15.Message;
+        }
+    }
+    /// <summary>
+    /// Writes with no condition, so an existing item with the same keys is replaced.
+    /// </summary>
+    internal unsafe static string PutItem(MrUser* p, string jSon)
+    {
+        try
+        {
+            EnsureDynamoDb((MrUser*)p);
+            Document item4 = Document.FromJson(jSon);
+            PutItemOperationConfig putItemOperationConfig8 = new PutItemOperationConfig();
+            Document val9 = GetTable((w*)((byte*)p + 64)).PutItem(item4, putItemOperationConfig8);
+            return "Ok";
+        }
+        catch (System.Exception ex11)
+        {
+            return ex11.Message;
+        }
+    }
+    internal unsafe static string UpdateItem(MrUser* p, string jSon)
+    {
+        try
+        {
+            EnsureDynamoDb((MrUser*)p);
+            Document item4 = Document.FromJson(jSon);
+            UpdateItemOperationConfig updateItemOperationConfig8 = new UpdateItemOperationConfig();
+            Document val9 = GetTable((w*)((byte*)p + 64)).UpdateItem(item4, updateItemOperationConfig8);
+            return "Ok";
+        }
+        catch (ResourceNotFoundException val11)
+        {
+            // The exception message is appended directly after the fixed text, with no separator.
+            return "El elemento a modificar no existe" + ((System.Exception)val11).Message;
+        }
+        catch (System.Exception ex14)
+        {
+            return ex14.Message;
+        }
+    }
+    /// <summary>
+    /// Same as UpdateItem but targets the table at offset 68, which is loaded as "mrcat".
+    /// </summary>
+    internal unsafe static string UpdateCatalogItem(MrUser* p, string jSon)
+    {
+        try
+        {
+            EnsureDynamoDb((MrUser*)p);
+            Document item4 = Document.FromJson(jSon);
+            UpdateItemOperationConfig updateItemOperationConfig8 = new UpdateItemOperationConfig();
+            Document val9 = GetTable((w*)((byte*)p + 68)).UpdateItem(item4, updateItemOperationConfig8);
+            return "Ok";
+        }
+        catch (ResourceNotFoundException val11)
+        {
+            return "El elemento a modificar no existe" + ((System.Exception)val11).Message;
+        }
+        catch (System.Exception ex14)
+        {
+            return ex14.Message;
+        }
+    }
+    /// <summary>
+    /// pk and sk are passed as the hash and range key values. Deleting a key that does not exist
+    /// still returns "Ok" unless the service raises an error.
+    /// </summary>
+    internal unsafe static string DeleteItem(MrUser* p, string pk, string sk)
+    {
+        try
+        {
+            EnsureDynamoDb((MrUser*)p);
+            DeleteItemOperationConfig deleteItemOperationConfig5 = new DeleteItemOperationConfig();
+            GetTable((w*)((byte*)p + 64))
+                .DeleteItem((Primitive)pk, (Primitive)sk, deleteItemOperationConfig5);
+            return "Ok";
+        }
+        catch (System.Exception ex13)
+        {
+            return ex13.Message;
+        }
+    }
+    internal unsafe static string GetItem(MrUser* p, string pk, string sk)
+    {
+        try
+        {
+            EnsureDynamoDb((MrUser*)p);
+            GetItemOperationConfig getItemOperationConfig5 = new GetItemOperationConfig();
+            Document item6 = GetTable((w*)((byte*)p + 64))
+                .GetItem((Primitive)pk, (Primitive)sk, getItemOperationConfig5);
+            
+            // A missing item is reported as a fixed message, not as an empty or null string.
+            if (item6 == null)
+            {
+                return "Elemento no encontrado";
+            }
+            return item6.ToJsonPretty();
+        }
+        catch (System.Exception ex23)
+        {
+            return ex23.Message;
+        }
+    }
+    /// <summary>
+    /// operation is cast straight to QueryOperator and applied to the sort key "sk". The value 6 is
+    /// special-cased as a two-value Between using sk1 and sk2, and every other value uses sk1
+    /// alone. sk2 is ignored unless operation is 6.
+    /// </summary>
+    internal unsafe static string QueryItems(MrUser* p, int operation, string pk, string sk1, string sk2)
+    {
+        try
+        {
+            EnsureDynamoDb((MrUser*)p);
+            QueryFilter val6 = new QueryFilter();
+            DynamoDBEntry[] array12 = new DynamoDBEntry[1];
+            array12[0] = (Primitive)pk;
+            
+            DynamoDBEntry[] array = (DynamoDBEntry[])array12;
+            // The partition key "pk" is always matched with Equal, so a query never spans more
+            // than one partition.
+            val6.AddCondition("pk", QueryOperator.Equal, array);
+            
+            QueryOperator val14 = (QueryOperator)operation;
+            if (operation != 6)
+            {
+                DynamoDBEntry[] array15 = new DynamoDBEntry[1];
+                array15[0] = (Primitive)sk1;
+                
+                DynamoDBEntry[] array3 = (DynamoDBEntry[])array15;
+                val6.AddCondition("sk", val14, array3);
+            }
+            else
+            {
+                DynamoDBEntry[] array15 = new DynamoDBEntry[2];
+                array15[0] = (Primitive)sk1;
+                array15[1] = (Primitive)sk2;
+                
+                DynamoDBEntry[] array4 = (DynamoDBEntry[])array15;
+                val6.AddCondition("sk", QueryOperator.Between, array4);
+            }
+            
+            Search val7 = GetTable((w*)((byte*)p + 64)).Query((QueryFilter)val6);
+            
+            List<Document> val8 = new List<Document>();
+            // Reads every page until the search reports IsDone, so the whole result set is held in
+            // memory before any output is written.
+            while (!val7.IsDone)
+            {
+                List<Document> val9 = val7.GetNextSet();
+                val8.AddRange((IEnumerable<Document>)val9);
+            }
+            
+            // Builds a JSON array text, with a comma before every item except the first. An empty
+            // result still yields a valid array: "[", a newline, "]" and a newline.
+            StringWriter val10 = new StringWriter();
+            val10.WriteLine("[");
+            int num12 = 0;
+            List<Document>.Enumerator enumerator = val8.GetEnumerator();
+            try
+            {
+                while (enumerator.MoveNext())
+                {
+                    Document val13 = enumerator.Current;
+                    if (num12 > 0)
+                    {
+                        val10.Write(",");
+                    }
+                    
+                    val10.WriteLine(val13.ToJsonPretty());
+                    int num15 = num12 + 1;
+                    num12 = num15;
+                }
+            }
+            finally
+            {
+                enumerator.Dispose();
+            }
+            
+            val10.WriteLine("]");
+            return val10.ToString();
+        }
+        catch (System.Exception ex30)
+        {
+            // Any failure, including a bad operator value, comes back as the exception message
+            // instead of JSON. Callers must tell the two apart themselves.
+            return ex30.Message;
+        }
+    }
+    [SecuritySafeCritical]
+    internal unsafe static Amazon.DynamoDBv2.DocumentModel.Table GetTable(w* p)
+    {
+        return (Table)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [SecurityCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal unsafe static w* SetTable(w* p, Amazon.DynamoDBv2.DocumentModel.Table t)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Target = t;
+        return p;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static Amazon.DynamoDBv2.AmazonDynamoDBClient ReadDynamoDbClient(x* p)
+    {
+        return (AmazonDynamoDBClient)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static Amazon.DynamoDBv2.AmazonDynamoDBClient GetDynamoDbClient(x* p)
+    {
+        return (AmazonDynamoDBClient)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static x* SetDynamoDbClient(x* p, Amazon.DynamoDBv2.AmazonDynamoDBClient t)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Target = t;
+        return p;
+    }
+    /// <summary>
+    /// Returns the full byte count handed in (size * nmemb). Returning anything else would make the
+    /// transfer stop with a write error.
+    /// </summary>
+    internal unsafe static uint WriteCallback(void* contents, uint size, uint nmemb, void* userp)
+    {
+        uint num = size * nmemb;
+        kd((std.u*)userp, (sbyte*)contents, num);
+        return num;
+    }
+    /// <summary>
+    /// Only text and header traffic is copied to the buffer; data payloads are skipped. Returning 0
+    /// lets the transfer continue.
+    /// </summary>
+    internal unsafe static int DebugCallback(void* handle, curl_infotype type, sbyte* data, uint size, void* userptr)
+    {
+        switch (type)
+        {
+        case curl_infotype.CURLINFO_TEXT:
+        case curl_infotype.CURLINFO_HEADER_IN:
+        case curl_infotype.CURLINFO_HEADER_OUT:
+            qa((std.ag*)userptr, data, size);
+            break;
+        }
+        return 0;
+    }
+    internal unsafe static void DestroyCurlVerbose(CurlVerbose* p)
+    {
+        kb((std.bc*)((byte*)p + 80));
+        qc((std.ah*)((byte*)p + 80));
+    }
+    internal unsafe static void DestroyStringStream(std.bc* p)
+    {
+        kb((std.bc*)((byte*)p + 80));
+        qc((std.ah*)((byte*)p + 80));
+    }
+    /// <summary>
+    /// Tries to step the get pointer back one character. It returns _Meta on success, 0 when _Meta
+    /// is -1 (step back without writing), and -1 on failure.
+    /// </summary>
+    internal unsafe static int PutBackFail(std.bd* p, int _Meta)
+    {
+        sbyte* ptr = qn((std.ai*)p);
+        // Stepping back is only possible when a current position exists and lies after the start
+        // of the buffer.
+        if (ptr != null && ptr > qo((std.ai*)p))
+        {
+            // Allowed when no character is supplied, when the supplied character equals the one
+            // already before the pointer, or when bit 2 of the mode at offset 60 is clear. Only
+            // that last case permits overwriting a different character.
+            if (-1 == _Meta || (sbyte)_Meta == *(sbyte*)((int)ptr - 1) || (*(int*)((byte*)p + 60) & 2) == 0)
+            {
+                qk((std.ai*)p, -1);
+                if (-1 != _Meta)
+                {
+                    *qn((std.ai*)p) = (sbyte)_Meta;
+                }
+                return (_Meta != -1) ? _Meta : 0;
+            }
+        }
+        
+        return -1;
+    }
+    /// <summary>
+    /// Assigning a string to itself is a no-op. Without this check, ik would clear the source
+    /// before il copies from it.
+    /// </summary>
+    internal unsafe static std.u* AssignString(std.u* p, std.u* _Right)
+    {
+        if (p == _Right)
+        {
+            return p;
+        }
+        
+        ik((std.u*)p);
+        il((std.u*)p, (std.u*)_Right);
+        return p;
+    }
+    /// <summary>
+    /// Returns the string to the empty short form: length 0 at offset 16, capacity 15 at offset 20,
+    /// and a terminating zero in the first byte of the inline buffer.
+    /// </summary>
+    internal unsafe static void ResetString(std.u* p)
+    {
+        *(int*)((byte*)p + 16) = 0;
+        *(int*)((byte*)p + 20) = 15;
+        *(sbyte*)p = 0;
+    }
+    /// <summary>
+    /// Maps one set of mode bits onto another. Bit 1 clear starts the result at 4, and bit 2 clear
+    /// adds 2. Bit 8 is passed through as 8, and bit 4 becomes 16. For example, _Mode 1 gives 2,
+    /// _Mode 3 gives 0, and _Mode 12 gives 4|2|8|16 = 30.
+    /// </summary>
+    internal static int TranslateOpenMode(int _Mode)
+    {
+        int num = 0;
+        int num4;
+        if ((_Mode & 1) != 0)
+        {
+            num4 = num;
+        }
+        else
+        {
+            num4 = 4;
+        }
+        
+        num = num4;
+        if ((_Mode & 2) == 0)
+        {
+            num |= 2;
+        }
+        
+        if ((_Mode & 8) != 0)
+        {
+            num |= 8;
+        }
+        
+        if ((_Mode & 4) != 0)
+        {
+            num |= 16;
+        }
+        
+        return num;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static System.IO.StreamWriter GetStreamWriter(bk* p)
+    {
+        return (StreamWriter)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    /// <summary>
+    /// Builds a machine fingerprint from processor, baseboard and OS values joined with "|", then
+    /// hashed with SHA-1. The result is always 40 lowercase hex characters. If any query returns no
+    /// row, its part is empty but the separators remain, for example "cpu||os".
+    /// </summary>
+    internal unsafe static string GetMachineId(PCIdentifier* p)
+    {
+        string input = GetProcessorId((PCIdentifier*)p);
+        string text48 = GetBaseBoardId((PCIdentifier*)p);
+        string text47 = GetOsId((PCIdentifier*)p);
+        string text45 = "|";
+        string text51 = input + text45 + text48 + text45 + text47;
+        return Sha1Hex((PCIdentifier*)p, text51);
+    }
+    /// <summary>
+    /// Only the first processor row is used. On machines with several processors, the first one
+    /// returned decides the value.
+    /// </summary>
+    internal unsafe static string GetProcessorId(PCIdentifier* p)
+    {
+        string result = "";
+        ManagementObjectCollection.ManagementObjectEnumerator enumerator = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor").Get().GetEnumerator();
+        try
+        {
+            if (enumerator.MoveNext())
+            {
+                ManagementObject val6 = (ManagementObject)(object)enumerator.Current;
+                result = ((object)val6["ProcessorId"]).ToString();
+            }
+        }
+        finally
+        {
+            ((System.IDisposable)enumerator)?.Dispose();
+        }
+        return result;
+    }
+    internal unsafe static string GetBaseBoardId(PCIdentifier* p)
+    {
+        string result = "";
+        ManagementObjectCollection.ManagementObjectEnumerator enumerator = new ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard").Get().GetEnumerator();
+        try
+        {
+            if (enumerator.MoveNext())
+            {
+                ManagementObject val5 = (ManagementObject)(object)enumerator.Current;
+                // Manufacturer, Product and SerialNumber are joined with no separator. A null
+                // property throws from ToString and is not caught here.
+                result = ((object)val5["Manufacturer"]).ToString() + ((object)val5["Product"]).ToString() + ((object)val5["SerialNumber"]).ToString();
+            }
+        }
+        finally
+        {
+            ((System.IDisposable)enumerator)?.Dispose();
+        }
+        return result;
+    }
+    internal unsafe static string GetOsId(PCIdentifier* p)
+    {
+        string result = "";
+        ManagementObjectCollection.ManagementObjectEnumerator enumerator = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get().GetEnumerator();
+        try
+        {
+            if (enumerator.MoveNext())
+            {
+                ManagementObject val5 = (ManagementObject)(object)enumerator.Current;
+                // Caption and SerialNumber are joined with no separator; only the first OS row is
+                // read.
+                result = ((object)val5["Caption"]).ToString() + ((object)val5["SerialNumber"]).ToString();
+            }
+        }
+        finally
+        {
+            ((System.IDisposable)enumerator)?.Dispose();
+        }
+        return result;
+    }
+    /// <summary>
+    /// Hashes the UTF-8 bytes and writes each byte as two lowercase hex digits, so 20 bytes become
+    /// 40 characters.
+    /// </summary>
+    internal unsafe static string Sha1Hex(PCIdentifier* p, string input)
+    {
+        byte[] array14 = new SHA1Managed().ComputeHash(Encoding.UTF8.GetBytes(input));
+        StringBuilder val15 = new StringBuilder();
+        for (int num16 = 0; num16 < array14.Length; num16++)
+        {
+            val15.Append(array14[num16].ToString("x2"));
+        }
+        
+        return val15.ToString();
+    }
+    /// <summary>
+    /// Runs every queued put. Any failure comes back as the exception message, and success returns
+    /// "Ok".
+    /// </summary>
+    internal unsafe static string ExecuteBatch(DynamoDbBatchWrite* p)
+    {
+        try
+        {
+            GetBatchWrite((bl*)p).Execute();
+            return "Ok";
+        }
+        catch (AmazonDynamoDBException val3)
+        {
+            return ((System.Exception)(object)val3).Message;
+        }
+        catch (System.Exception ex5)
+        {
+            return ex5.Message;
+        }
+    }
+    /// <summary>
+    /// Returns the new object's address as an int handle for callers. If construction throws, the
+    /// 4-byte block is deleted in finally so it is not leaked. A null allocation yields 0.
+    /// </summary>
+    internal unsafe static int DynamoDb_BatchWrite_Create()
+    {
+        DynamoDbBatchWrite* ptr = (DynamoDbBatchWrite*)@new(4);
+        bool constructed = false;
+        DynamoDbBatchWrite* rv;
+        try
+        {
+            if (ptr != null)
+            {
+                rv = lq((DynamoDbBatchWrite*)ptr);
+            }
+            else
+            {
+                rv = null;
+            }
+            constructed = true;
+        }
+        finally
+        {
+            if (!constructed)
+            {
+                delete((void*)ptr, 4u);
+            }
+        }
+        return (int)rv;
+    }
+    /// <summary>
+    /// A zero handle is ignored. Otherwise the GCHandle is freed before the 4-byte block is
+    /// deleted, because the handle lives inside that block.
+    /// </summary>
+    internal unsafe static void DynamoDb_BatchWrite_Free(int p)
+    {
+        DynamoDbBatchWrite* p2 = (DynamoDbBatchWrite*)p;
+        if (p != 0)
+        {
+            FreeBatchWrite((bl*)p2);
+            delete((void*)p, 4u);
+        }
+    }
+    /// <summary>
+    /// p must come from DynamoDb_BatchWrite_Create, and json must be a zero-terminated string.
+    /// Documents are only queued here; nothing is sent until ExecuteBatch.
+    /// </summary>
+    internal unsafe static void DynamoDb_BatchWrite_AddDocument(int p, sbyte* json)
+    {
+        Document val = Document.FromJson(new string(json));
+        GetBatchWrite((bl*)p).AddDocumentToPut(val);
+    }
+    [SecuritySafeCritical]
+    internal unsafe static Amazon.DynamoDBv2.DocumentModel.DocumentBatchWrite GetBatchWrite(bl* p)
+    {
+        return (DocumentBatchWrite)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [SecurityCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal unsafe static bl* SetBatchWrite(bl* p, Amazon.DynamoDBv2.DocumentModel.DocumentBatchWrite t)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Target = t;
+        return p;
+    }
+    [SecurityCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal unsafe static void FreeBatchWrite(bl* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    /// <summary>
+    /// Each Alloc* helper stores a fresh GCHandle with a null target. The matching Set* call fills
+    /// the target later, and Free* releases the handle.
+    /// </summary>
+    [SecuritySafeCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal unsafe static bl* AllocBatchWrite(bl* p)
+    {
+        *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        return p;
+    }
+    [SecurityCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal unsafe static void FreeStreamWriter(bk* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeTable(w* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeDynamoDbClient(x* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeServerInfo(y* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static y* AllocServerInfo(y* p)
+    {
+        *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        return p;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeHandleZ(z* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static z* AllocHandleZ(z* p)
+    {
+        *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        return p;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeHandleAa(aa* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static aa* AllocHandleAa(aa* p)
+    {
+        *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        return p;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static ab* SetServerInstance(ab* p, object t)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Target = t;
+        return p;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeServerInstance(ab* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static ab* AllocServerInstance(ab* p)
+    {
+        *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        return p;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static System.Type ReadServerType(ac* p)
+    {
+        return (Type)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [SecurityCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal unsafe static ac* SetServerType(ac* p, System.Type t)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Target = t;
+        return p;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeServerType(ac* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static ac* AllocServerType(ac* p)
+    {
+        *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        return p;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeCognitoUser(ad* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static ad* AllocCognitoUser(ad* p)
+    {
+        *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        return p;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeRegion(ae* p)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Free();
+        *(int*)p = 0;
+    }
+    /// <summary>
+    /// Shrinking only moves the length at offset 16 and writes a terminator at the new end; no
+    /// memory is released. Growing appends (_New_size - current length) copies of _Ch.
+    /// </summary>
+    internal unsafe static void ResizeString(std.u* p, uint _New_size, sbyte _Ch)
+    {
+        uint num = (uint)(*(int*)((byte*)p + 16));
+        if (_New_size <= num)
+        {
+            *(int*)((byte*)p + 16) = (int)_New_size;
+            *((sbyte*)rl((std.ak*)p) + _New_size) = 0;
+        }
+        else
+        {
+            kd((std.u*)p, _New_size - num, _Ch);
+        }
+    }
+    /// <summary>
+    /// Finds the first server whose Name equals name exactly. An unknown name prints an error and
+    /// returns an empty string instead of throwing.
+    /// </summary>
+    internal unsafe static string GetSasToken(MrUser* p, string name, string path)
+    {
+        ServerInfoResponse3 val5 = GetServerInfo((y*)((byte*)p + 56));
+        ServerData3 val13 = null;
+        List<ServerData3>.Enumerator enumerator = val5.Servers.GetEnumerator();
+        try
+        {
+            while (enumerator.MoveNext())
+            {
+                ServerData3 val10 = enumerator.Current;
+                if (val10 != null && val10.Name == name)
+                {
+                    val13 = val10;
+                    break;
+                }
+            }
+        }
+        finally
+        {
+            enumerator.Dispose();
+        }
+        
+        if (val13 == null)
+        {
+            Console.WriteLine("Error: No se encontró el servidor con el nombre especificado.");
+            return "";
+        }
+        
+        string text7 = val13.Url + path;
+        string text8 = "rmsas";
+        string rmsas = val13.Rmsas;
+        // Calls GenerateSasToken by reflection on the loaded server type with the URL plus path,
+        // the literal "rmsas", and that server's Rmsas value.
+        string text3 = GetServerType((ac*)((byte*)p + 40))
+            .GetMethod("GenerateSasToken")
+            .Invoke(GetServerInstance((ab*)((byte*)p + 44)), new object[3] { text7, text8, rmsas })
+            .ToString();
+        Console.WriteLine("Token SAS generado");
+        return text3;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static ServerInfoResponse3 GetServerInfo(y* p)
+    {
+        return (ServerInfoResponse3)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static object GetServerInstance(ab* p)
+    {
+        return ((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static System.Type GetServerType(ac* p)
+    {
+        return (Type)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    /// <summary>
+    /// Lists every object under "&lt;company&gt;/&lt;key&gt;" in the "mrapp" bucket and returns a
+    /// JSON array of name, modified, size and etag. Any failure returns the exception message
+    /// instead.
+    /// </summary>
+    internal unsafe static string ListFiles(MrUser* p, string key)
+    {
+        List<Entrada> val5 = new List<Entrada>();
+        try
+        {
+            // Checks the login flag at offset 36 before building credentials. A signed-out user
+            // gets the message text instead of a listing.
+            if (*((byte*)p + 36) == 0)
+            {
+                throw new System.Exception("El usuario no esta autentificado");
+            }
+            AmazonS3Client val11 = new AmazonS3Client(GetAwsCredentials((MrUser*)p), GetRegion((ae*)((byte*)p + 4)));
+            ListObjectsV2Request val12 = new ListObjectsV2Request();
+            val12.BucketName = "mrapp";
+            val12.Prefix = string.Format("{0}/{1}", GetString((af*)((byte*)p + 20)), key);
+            // The company name plus the separating slash is cut from each key. For example,
+            // company "abc" gives prefixLen 4, so "abc/docs/a.txt" is reported as "docs/a.txt".
+            int prefixLen = GetString((af*)((byte*)p + 20)).Length + 1;
+            ListObjectsV2Response val13 = null;
+            do
+            {
+                val13 = val11.ListObjectsV2(val12);
+                foreach (Amazon.S3.Model.S3Object val14 in val13.S3Objects)
+                {
+                    Entrada val15 = new Entrada();
+                    val15.name = val14.Key.Substring(prefixLen);
+                    // Times use the sortable "s" format, for example 2024-01-31T13:45:00, with no
+                    // time zone suffix.
+                    val15.modified = val14.LastModified.ToString("s");
+                    long size = val14.Size;
+                    val15.size = ((object)size).ToString();
+                    val15.etag = val14.ETag;
+                    val5.Add(val15);
+                }
+                
+                // The continuation token is carried into the next request, and the loop repeats
+                // while the response is truncated, so listings longer than one page are complete.
+                val12.ContinuationToken = val13.NextContinuationToken;
+            }
+            while (val13.IsTruncated);
+        }
+        catch (System.Exception ex22)
+        {
+            return ex22.Message;
+        }
+        
+        return JsonConvert.SerializeObject((object)val5);
+    }
+    /// <summary>
+    /// Returns "[]" when no server info or server list is stored. Null entries are skipped, and a
+    /// missing name or URL is replaced by "Unnamed" or "NoUrl".
+    /// </summary>
+    internal unsafe static string GetServerList(MrUser* p)
+    {
+        if (ReadServerInfo((y*)((byte*)p + 56)) != null && GetServerInfo((y*)((byte*)p + 56)).Servers != null)
+        {
+            var val2 = new List<Dictionary<string, string>>();
+            List<ServerData3>.Enumerator enumerator = GetServerInfo((y*)((byte*)p + 56)).Servers.GetEnumerator();
+            try
+            {
+                if (enumerator.MoveNext())
+                {
+                    do
+                    {
+                        ServerData3 val4 = enumerator.Current;
+                        if (val4 != null)
+                        {
+                            Dictionary<string, string> val5 = new Dictionary<string, string>();
+                            val5["nombre"] = ((val4.Name == (string)null) ? "Unnamed" : val4.Name);
+                            val5["url"] = ((val4.Url == (string)null) ? "NoUrl" : val4.Url);
+                            val2.Add(val5);
+                        }
+                    }
+                    while (enumerator.MoveNext());
+                }
+            }
+            finally
+            {
+                enumerator.Dispose();
+            }
+            return JsonConvert.SerializeObject((object)val2);
+        }
+        return "[]";
+    }
+    /// <summary>
+    /// Returns an empty string when not signed in. Otherwise it returns the URL of the stored
+    /// server info.
+    /// </summary>
+    internal unsafe static string GetServerUrl(MrUser* p)
+    {
+        if (*((byte*)p + 36) == 0)
+        {
+            return "";
+        }
+        return GetServerInfo((y*)((byte*)p + 56)).ServerInfo.Url;
+    }
+    /// <summary>
+    /// Both calls forward their arguments unchanged, by reflection, to the method of the same name
+    /// on the loaded server instance.
+    /// </summary>
+    internal unsafe static string AddRoute(MrUser* p, string method, string path, string clsName, string methName, string jsd)
+    {
+        return (string)GetServerType((ac*)((byte*)p + 40)).GetMethod("AddRoute")
+            .Invoke(GetServerInstance((ab*)((byte*)p + 44)), new object[5] { method, path, clsName, methName, jsd });
+    }
+    internal unsafe static string GetRoutesInfo(MrUser* p, int tipo)
+    {
+        return (string)GetServerType((ac*)((byte*)p + 40)).GetMethod("GetRoutesInfo").Invoke(GetServerInstance((ab*)((byte*)p + 44)), new object[1] { tipo });
+    }
+    /// <summary>
+    /// On every failure path the reason is written to the last-error field at offset 28 and false
+    /// is returned. A true result comes only from the remote method.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool StartServer(MrUser* p, string RedirectTo)
+    {
+        if (*((byte*)p + 36) == 0)
+        {
+            SetString((af*)((byte*)p + 28), "No esta autentificado");
+            return false;
+        }
+        
+        ServerInfoResponse3 val4 = GetServerInfo((y*)((byte*)p + 56));
+        if (val4.ServerInfo != null)
+        {
+            string text2 = val4.ServerInfo.Url;
+            // An empty URL is treated like missing server info, so the machine is reported as not
+            // configured as a server.
+            if (text2 != "")
+            {
+                return (bool)GetServerType((ac*)((byte*)p + 40))
+                    .GetMethod("LevantaServidor3")
+                    .Invoke(GetServerInstance((ab*)((byte*)p + 44)), new object[4]
+                    {
+                        val4.ServerInfo.Url,
+                        "rmsal",
+                        val4.ServerInfo.Rmsal,
+                        RedirectTo
+                    });
+            }
+        }
+        
+        SetString((af*)((byte*)p + 28), "Este equipo no esta configurado para ser un servidor");
+        return false;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static ServerInfoResponse3 ReadServerInfo(y* p)
+    {
+        return (ServerInfoResponse3)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static y* SetServerInfo(y* p, ServerInfoResponse3 t)
+    {
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
+        handle.Target = t;
+        return p;
+    }
+    /// <summary>
+    /// MD5 of the UTF-8 bytes, encoded as Base64. The result is always 24 characters, including the
+    /// trailing "==".
+    /// </summary>
+    internal unsafe static string HashValue(MrUser* p, string value)
+    {
+        byte[] array9 = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(value));
+        return Convert.ToBase64String(array9);
+    }
+    [SecurityCritical]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Assert, UnmanagedCode = true)]
+    internal unsafe static int TerminateFilter(_EXCEPTION_POINTERS* pExPtrs)
+    {
+        EHExceptionRecord* ptr = *(EHExceptionRecord**)pExPtrs;
+        
+        if (*(int*)ptr != -529697949)
+        {
+            return 0;
+        }
+        
+        *(EHExceptionRecord**)__current_exception() = ptr;
+        *(void**)__current_exception_context() = *(void**)((byte*)pExPtrs + 4);
+        terminate();
+        return 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static System.ValueType GetLockGCHandle()
+    {
+        return (lockHandle != null) ? (ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(new IntPtr(lockHandle)) : null;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void SetLock(object value)
+    {
+        lockHandle = null;
+        nw(value);
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsLockInitialized()
+    {
+        return (nx() != null) ? true : false;
+    }
+    /// <summary>
+    /// The first reference creates the lock object and resets the count, and each later caller only
+    /// increments it. Every InitLock must be paired with TermLock.
+    /// </summary>
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal static void AddLockRef()
+    {
+        if (!IsLockInitialized())
+        {
+            SetLock(new object());
+            lockRefCount = 0;
+        }
+        
+        lockRefCount++;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal static void ReleaseLockRef()
+    {
+        // The lock is torn down when the last reference goes. An extra release drives the count
+        // below zero, and the lock is never removed.
+        lockRefCount--;
+        if (lockRefCount == 0)
+        {
+            ny();
+        }
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal static void EnterLock()
+    {
+        Monitor.Enter(nx());
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal static void ExitLock()
+    {
+        Monitor.Exit(nx());
+    }
+    /// <summary>
+    /// Entry is skipped when no lock exists, so callers must check the result before assuming they
+    /// hold it.
+    /// </summary>
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool TryEnterLock()
+    {
+        bool result = false;
+        if (IsLockInitialized())
+        {
+            EnterLock();
+            result = true;
+        }
+        return result;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool TryExitLock()
+    {
+        bool result = false;
+        if (IsLockInitialized())
+        {
+            ExitLock();
+            result = true;
+        }
+        return result;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool InitLock()
+    {
+        AddLockRef();
+        return IsLockInitialized();
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal static void TermLock()
+    {
+        ReleaseLockRef();
+    }
+    [SecurityCritical]
+    internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
+    {
+        // Returns 0 when func was appended and -1 when func is null, the lock is not initialized,
+        // or memory could not be grown.
+        delegate*<void> result = null;
+        if (func == null)
+        {
+            // A null callback is rejected before the lock is touched.
+            return -1;
+        }
+        
+        // Nothing is registered when the lock was never initialized; TryEnterLock then returns
+        // false and the call reports -1.
+        if (TryEnterLock())
+        {
+            try
+            {
+                try
+                {
+                    delegate*<void>* ptr = (delegate*<void>*)DecodePointer((void*)*__ponexitbegin_e);
+                    delegate*<void>* ptr2 = (delegate*<void>*)DecodePointer((void*)*__ponexitend_e);
+                    int num = (int)((byte*)ptr2 - (byte*)ptr);
+                    // The list is full when its capacity minus one is below the slot count in use;
+                    // the byte distance between the decoded begin and end pointers is divided by 4
+                    // to get that count.
+                    if (*__pexit_list_size - 1 < (uint)num >> 2)
+                    {
+                        try
+                        {
+                            // Normal growth adds min(size, 512) slots. The byte request is the
+                            // current bytes plus min(current bytes, 2048). For example, 32 slots
+                            // is 128 bytes, so the request is 256 bytes and the size becomes 64.
+                            uint num2 = *__pexit_list_size * 4;
+                            uint num3 = ((num2 < 2048) ? num2 : 2048);
+                            System.IntPtr val = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(new IntPtr((void*)ptr), new IntPtr((int)(num2 + num3)));
+                            // Re-derive the end pointer from the saved byte offset, because
+                            // ReAllocHGlobal may move the block and the old pointers would then
+                            // dangle.
+                            ptr2 = (delegate*<void>*)((byte*)val.ToPointer() + num);
+                            ptr = (delegate*<void>*)val.ToPointer();
+                            uint num4 = *__pexit_list_size;
+                            uint num5 = ((num4 < 512) ? num4 : 512);
+                            *__pexit_list_size = num4 + num5;
+                        }
+                        catch (System.OutOfMemoryException)
+                        {
+                            // If the large growth throws OutOfMemoryException, retry with a much
+                            // smaller request so a registration can still succeed under memory
+                            // pressure.
+                            System.IntPtr val2 = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(new IntPtr((void*)ptr), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
+                            // Shift the end pointer by the same amount the block moved, so it
+                            // keeps pointing just past the last used slot.
+                            ptr2 = (delegate*<void>*)((byte*)ptr2 + ((byte*)val2.ToPointer() - (byte*)ptr));
+                            ptr = (delegate*<void>*)val2.ToPointer();
+                            *__pexit_list_size = *__pexit_list_size + 4;
+                        }
+                    }
+                    *ptr2 = func;
+                    ptr2++;
+                    result = func;
+                    *__ponexitbegin_e = (delegate*<void>*)EncodePointer((void*)ptr);
+                    *__ponexitend_e = (delegate*<void>*)EncodePointer((void*)ptr2);
+                }
+                catch (System.OutOfMemoryException)
+                {
+                }
+            }
+            finally
+            {
+                // The lock is released in finally, so a failed registration never leaves the lock
+                // held.
+                TryExitLock();
+            }
+        }
+        if (result == null)
+        {
+            return -1;
+        }
+        
+        return 0;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static int _initatexit_m()
+    {
+        // Starts the exit list with 128 bytes, which is 32 four-byte slots. Begin and end start
+        // out equal, meaning the list is empty.
+        bool flag = InitLock();
+        int result = 0;
+        if (flag)
+        {
+            System.IntPtr val = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            gf = (delegate*<void>*)EncodePointer(val.ToPointer());
+            gj = gf;
+            gg = 32u;
+            result = 1;
+        }
+        
+        return result;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static int _initatexit_app_domain()
+    {
+        if ((InitLock() ? 1 : 0) != 0)
+        {
+            System.IntPtr val = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(val.ToPointer());
+            __onexitend_app_domain = __onexitbegin_app_domain;
+            __exit_list_size_app_domain = 32u;
+        }
+        // Returns 1 even when the lock could not be set up. In that case the list stays
+        // unallocated and later registrations fail with -1.
+        return 1;
+    }
+    internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nestedException)
+    {
+        throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+    }
+    internal static void ThrowModuleLoadException(string errorMessage)
+    {
+        throw new b.ModuleLoadException(errorMessage);
+    }
+    internal static void ThrowModuleLoadException(string errorMessage, System.Exception innerException)
+    {
+        throw new b.ModuleLoadException(errorMessage, innerException);
+    }
+    internal static void RegisterModuleUninitializer(System.EventHandler handler)
+    {
+        b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+    }
+    [SecuritySafeCritical]
+    internal unsafe static System.Guid ToGuid(_GUID* guid)
+    {
+        // Builds the Guid from the native layout: a 4-byte field, two 2-byte fields, then 8 single
+        // bytes, at offsets 0, 4, 6 and 8 to 15.
+        System.Guid result = new Guid(*(uint*)guid, *(ushort*)((byte*)guid + 4), *(ushort*)((byte*)guid + 6), *((byte*)guid + 8), *((byte*)guid + 9), *((byte*)guid + 10), *((byte*)guid + 11), *((byte*)guid + 12), *((byte*)guid + 13), *((byte*)guid + 14), *((byte*)guid + 15));
+        return result;
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool __scrt_is_safe_for_managed_code()
+    {
+        // Reasons 0 and 1 report false, while 2, 3, 4 and any other value report true.
+        switch (__scrt_native_dllmain_reason)
+        {
+        case 2u:
+        case 3u:
+        case 4u:
+            return true;
+        case 0u:
+        case 1u:
+            return false;
+        default:
+            return true;
+        }
+    }
+    [SecuritySafeCritical]
+    internal unsafe static int DefaultDomainNoop(void* cookie)
+    {
+        // Keeps a trivial reachable body; it does no work and always returns 0.
+        GC.KeepAlive(int.MaxValue);
+        return 0;
+    }
+    [SecuritySafeCritical]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool NeedsInitialization()
+    {
+        return ((os() && !gq) || (ot() && !gx && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_not_initialized)) ? true : false;
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool GetInitializedFlag()
+    {
+        return go;
+    }
+    internal static void ResetUninitializeRegistered()
+    {
+        uninitializeRegistered = 0;
+    }
+    internal static void ResetUninitializeDone()
+    {
+        uninitializeDone = 0;
+    }
+    internal static void ResetDefaultDomainFlag()
+    {
+        isDefaultDomain = false;
+    }
+    internal static void ResetPerAppDomainProgress()
+    {
+        perAppDomainProgress = b.Progress.NotStarted;
+    }
+    internal static void ResetPerProcessProgress()
+    {
+        perProcessProgress = b.Progress.NotStarted;
+    }
+    internal static void ResetVtablesProgress()
+    {
+        vtablesProgress = b.Progress.NotStarted;
+    }
+    internal static void ResetNativeProgress()
+    {
+        nativeProgress = b.Progress.NotStarted;
+    }
+    [SecuritySafeCritical]
+    internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* p)
+    {
+        SetString((af*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        ow();
+    }
+    [SecurityCritical]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal unsafe static void RegisterUnloadEvents(b.LanguageSupport* p)
+    {
+        SetString((af*)p, "The C++ module failed to load during registration for the unload events.\n");
+        RegisterModuleUninitializer(DomainUnload);
+    }
+    [SecurityCritical]
+    internal static void RunAppExitCallbacks()
+    {
+        _app_exit_callback();
+    }
+    [SecurityCritical]
+    internal unsafe static int DomainExitCallback(void* cookie)
+    {
+        // Native runtime cleanup runs only when the flag shows it was started. The startup state
+        // is then reset so a later load can initialize again.
+        _exit_callback();
+        gq = false;
+        if (gu)
+        {
+            _cexit();
+            __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_not_initialized;
+            gu = false;
+        }
+        gx = false;
+        return 0;
+    }
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [PrePrepareMethod]
+    [SecurityCritical]
+    internal static void DomainUnload(object A_0, System.EventArgs A_1)
+    {
+        // Interlocked.Exchange ensures the unload work runs at most once, even if several unload
+        // events fire. The final shared teardown runs only when this was the last reference.
+        if (uninitializeRegistered != 0 && Interlocked.Exchange(ref uninitializeDone, 1) == 0)
+        {
+            bool num = Interlocked.Decrement(ref gr) == 0;
+            RunAppExitCallbacks();
+            if (num)
+            {
+                po();
+            }
+        }
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [SecurityCritical]
+    internal unsafe static void Cleanup(b.LanguageSupport* p, System.Exception innerException)
+    {
+        try
+        {
+            bool num = Interlocked.Decrement(ref gr) == 0;
+            RunAppExitCallbacks();
+            if (num)
+            {
+                po();
+            }
+        }
+        catch (System.Exception ex)
+        {
+            ThrowNestedModuleLoadException(innerException, ex);
+        }
+        catch
+        {
+            ThrowNestedModuleLoadException(innerException, null);
+        }
+    }
+    [SecurityCritical]
+    internal unsafe static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* p)
+    {
+        AllocString((af*)p);
+        return p;
+    }
+    [SecurityCritical]
+    internal unsafe static void DestroyLanguageSupport(b.LanguageSupport* p)
+    {
+        FreeString((af*)p);
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [SecurityCritical]
+    internal unsafe static void InitializeLanguageSupport(b.LanguageSupport* p)
+    {
+        // The counter increment sits in a finally of a constrained region so it cannot be
+        // interrupted halfway. The flag then tells the catch blocks whether Cleanup must undo it.
+        bool flag = false;
+        System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+        try
+        {
+            SetString((af*)p, "The C++ module failed to load.\n");
+            System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+            }
+            finally
+            {
+                Interlocked.Increment(ref gr);
+                flag = true;
+            }
+            // The stored message is updated by each stage before it runs, so a failure reports the
+            // stage that was in progress.
+            pl(p);
+        }
+        catch (System.Exception ex)
+        {
+            System.Exception ex2 = ex;
+            if (flag)
+            {
+                Cleanup(p, ex2);
+            }
+            // The message thrown is whatever stage text was stored last, with the original
+            // exception attached as the inner exception.
+            ThrowModuleLoadException(GetString((af*)p), ex2);
+        }
+        catch
+        {
+            if (flag)
+            {
+                Cleanup(p, null);
+            }
+            ThrowModuleLoadException(GetString((af*)p), null);
+        }
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static af* AllocString(af* p)
+    {
+        *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        return p;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static System.ModuleHandle GetThisModuleHandle()
+    {
+        return typeof(b.ThisModule).Module.ModuleHandle;
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static delegate*<void*> ResolveMethod(delegate*<void*> methodToken)
+    {
+        // The pointer value is used as a metadata token of this module and resolved to a callable
+        // native address.
+        return (delegate*<void*>)GetThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer().ToPointer();
+    }
+}
