@@ -20,7 +20,7 @@ using Newtonsoft.Json;
 
 internal partial class Module1 {
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    internal static unsafe void** __onexitend_app_domain;
     [FixedAddressValueType]
     internal static unsafe void* lockHandle;
     [FixedAddressValueType]
@@ -28,7 +28,7 @@ internal partial class Module1 {
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe void** __onexitbegin_app_domain;
     [FixedAddressValueType]
     internal static b.Progress vtablesProgress;
     [FixedAddressValueType]
@@ -55,11 +55,11 @@ internal partial class Module1 {
     [System.Security.SecurityCritical]
     public unsafe extern static void * EncodePointer(
         void * _Ptr);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static void _invalid_parameter_noinfo_noreturn();
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe int WideCharToMultiByte(
@@ -71,66 +71,71 @@ internal partial class Module1 {
         int p5,
         sbyte * p6,
         int * p7);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void _CxxThrowException(
         void * p0,
         _s__ThrowInfo * p1);
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void * NewArray(
         uint p0);
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void delete(
         void * p0,
         uint p1);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void __std_exception_copy(
         __std_exception_data * p0,
         __std_exception_data * p1);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void py(
         sbyte * p0);
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, EntryPoint="new")]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void * @new(
         uint p0);
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void DeleteArray(
         void * p0,
         uint p1);
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void DeleteArray(
         void * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void __std_exception_destroy(
         __std_exception_data * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static int __CxxQueryExceptionSize();
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe int __CxxDetectRethrow(
         void * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void __CxxUnregisterExceptionObject(
         void * p0,
         int p1);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe int __CxxExceptionFilter(
@@ -138,35 +143,35 @@ internal partial class Module1 {
         void * p1,
         int p2,
         void * p3);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe int __CxxRegisterExceptionObject(
         void * p0,
         void * p1);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe std.ag * qa(
         std.ag * p0,
         sbyte * p1,
         long p2);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qb(
         std.ag * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qc(
         std.ah * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qd(
         std.ai * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe std.ag * qe(
@@ -174,17 +179,17 @@ internal partial class Module1 {
         std.ai * p1,
         [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool p2,
         int p3);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe std.ah * qf(
         std.ah * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte * qg(
         std.ai * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qh(
@@ -192,12 +197,12 @@ internal partial class Module1 {
         sbyte * p1,
         sbyte * p2,
         sbyte * p3);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte * qi(
         std.ai * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qj(
@@ -205,108 +210,114 @@ internal partial class Module1 {
         sbyte * p1,
         sbyte * p2,
         sbyte * p3);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qk(
         std.ai * p0,
         int p1);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte * ql(
         std.ai * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte * qm(
         std.ai * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte * qn(
         std.ai * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte * qo(
         std.ai * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qh(
         std.ai * p0,
         sbyte * p1,
         sbyte * p2);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe std.ai * qp(
         std.ai * p0);
+    [System.Runtime.InteropServices.DllImport("libcurl", CallingConvention=CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void curl_easy_cleanup(
         void* p0);
+    [System.Runtime.InteropServices.DllImport("libcurl", CallingConvention=CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte* curl_easy_strerror(
         CURLcode p0);
+    [System.Runtime.InteropServices.DllImport("libcurl", CallingConvention=CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void* curl_easy_init();
+    [System.Runtime.InteropServices.DllImport("libcurl", CallingConvention=CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     extern internal static void curl_global_cleanup();
+    [System.Runtime.InteropServices.DllImport("libcurl", CallingConvention=CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     extern internal static CURLcode curl_global_init(
         int p0);
+    [System.Runtime.InteropServices.DllImport("libcurl", CallingConvention=CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe CURLcode curl_easy_perform(
         void* p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qq(
         sbyte * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void * memmove(
         void * p0,
         void * p1,
         uint p2);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe int __FrameUnwindFilter(
         _EXCEPTION_POINTERS * p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void ** __current_exception_context();
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static void terminate();
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void ** __current_exception();
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void * _getFiberPtrId();
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static void _cexit();
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static void Sleep(
         uint p0);
-    [System.Runtime.InteropServices.DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static void abort();
@@ -487,8 +498,8 @@ internal partial class Module1 {
         if (GetDynamoDbClient((x*)((byte*)p + 60)) == null)
         {
             SetDynamoDbClient((x*)((byte*)p + 60), new AmazonDynamoDBClient(GetAwsCredentials((MrUser*)p), GetRegion((ae*)((byte*)p + 4))));
-            SetTable((w*)((byte*)p + 64), Table.LoadTable(GetDynamoDbClient((x*)((byte*)p + 60)), "mrapp"));
-            SetTable((w*)((byte*)p + 68), Table.LoadTable(GetDynamoDbClient((x*)((byte*)p + 60)), "mrcat"));
+            SetTable((w*)((byte*)p + 64), (Table)Table.LoadTable(GetDynamoDbClient((x*)((byte*)p + 60)), "mrapp"));
+            SetTable((w*)((byte*)p + 68), (Table)Table.LoadTable(GetDynamoDbClient((x*)((byte*)p + 60)), "mrcat"));
         }
     }
     /// <summary>
@@ -659,7 +670,7 @@ internal partial class Module1 {
                 val6.AddCondition("sk", QueryOperator.Between, array4);
             }
             
-            Search val7 = GetTable((w*)((byte*)p + 64)).Query((QueryFilter)val6);
+            ISearch val7 = GetTable((w*)((byte*)p + 64)).Query((QueryFilter)val6);
             
             List<Document> val8 = new List<Document>();
             // Reads every page until the search reports IsDone, so the whole result set is held in
@@ -1307,14 +1318,14 @@ internal partial class Module1 {
             do
             {
                 val13 = val11.ListObjectsV2(val12);
-                foreach (Amazon.S3.Model.S3Object val14 in val13.S3Objects)
+                foreach (Amazon.S3.Model.S3Object val14 in val13.S3Objects ?? new List<Amazon.S3.Model.S3Object>())
                 {
                     Entrada val15 = new Entrada();
                     val15.name = val14.Key.Substring(prefixLen);
                     // Times use the sortable "s" format, for example 2024-01-31T13:45:00, with no
                     // time zone suffix.
-                    val15.modified = val14.LastModified.ToString("s");
-                    long size = val14.Size;
+                    val15.modified = val14.LastModified.Value.ToString("s");
+                    long size = val14.Size.Value;
                     val15.size = ((object)size).ToString();
                     val15.etag = val14.ETag;
                     val5.Add(val15);
@@ -1324,7 +1335,7 @@ internal partial class Module1 {
                 // while the response is truncated, so listings longer than one page are complete.
                 val12.ContinuationToken = val13.NextContinuationToken;
             }
-            while (val13.IsTruncated);
+            while (val13.IsTruncated == true);
         }
         catch (System.Exception ex22)
         {
@@ -1574,7 +1585,7 @@ internal partial class Module1 {
         ReleaseLockRef();
     }
     [SecurityCritical]
-    internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
+    internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void*** __ponexitend_e, void*** __ponexitbegin_e)
     {
         // Returns 0 when func was appended and -1 when func is null, the lock is not initialized,
         // or memory could not be grown.
@@ -1593,8 +1604,8 @@ internal partial class Module1 {
             {
                 try
                 {
-                    delegate*<void>* ptr = (delegate*<void>*)DecodePointer((void*)*__ponexitbegin_e);
-                    delegate*<void>* ptr2 = (delegate*<void>*)DecodePointer((void*)*__ponexitend_e);
+                    void** ptr = (void**)DecodePointer((void*)*__ponexitbegin_e);
+                    void** ptr2 = (void**)DecodePointer((void*)*__ponexitend_e);
                     int num = (int)((byte*)ptr2 - (byte*)ptr);
                     // The list is full when its capacity minus one is below the slot count in use;
                     // the byte distance between the decoded begin and end pointers is divided by 4
@@ -1612,8 +1623,8 @@ internal partial class Module1 {
                             // Re-derive the end pointer from the saved byte offset, because
                             // ReAllocHGlobal may move the block and the old pointers would then
                             // dangle.
-                            ptr2 = (delegate*<void>*)((byte*)val.ToPointer() + num);
-                            ptr = (delegate*<void>*)val.ToPointer();
+                            ptr2 = (void**)((byte*)val.ToPointer() + num);
+                            ptr = (void**)val.ToPointer();
                             uint num4 = *__pexit_list_size;
                             uint num5 = ((num4 < 512) ? num4 : 512);
                             *__pexit_list_size = num4 + num5;
@@ -1626,16 +1637,16 @@ internal partial class Module1 {
                             System.IntPtr val2 = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(new IntPtr((void*)ptr), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
                             // Shift the end pointer by the same amount the block moved, so it
                             // keeps pointing just past the last used slot.
-                            ptr2 = (delegate*<void>*)((byte*)ptr2 + ((byte*)val2.ToPointer() - (byte*)ptr));
-                            ptr = (delegate*<void>*)val2.ToPointer();
+                            ptr2 = (void**)((byte*)ptr2 + ((byte*)val2.ToPointer() - (byte*)ptr));
+                            ptr = (void**)val2.ToPointer();
                             *__pexit_list_size = *__pexit_list_size + 4;
                         }
                     }
-                    *ptr2 = func;
+                    *ptr2 = (void*)func;
                     ptr2++;
                     result = func;
-                    *__ponexitbegin_e = (delegate*<void>*)EncodePointer((void*)ptr);
-                    *__ponexitend_e = (delegate*<void>*)EncodePointer((void*)ptr2);
+                    *__ponexitbegin_e = (void**)EncodePointer((void*)ptr);
+                    *__ponexitend_e = (void**)EncodePointer((void*)ptr2);
                 }
                 catch (System.OutOfMemoryException)
                 {
@@ -1666,7 +1677,7 @@ internal partial class Module1 {
         if (flag)
         {
             System.IntPtr val = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            gf = (delegate*<void>*)EncodePointer(val.ToPointer());
+            gf = (void**)EncodePointer(val.ToPointer());
             gj = gf;
             gg = 32u;
             result = 1;
@@ -1681,7 +1692,7 @@ internal partial class Module1 {
         if ((InitLock() ? 1 : 0) != 0)
         {
             System.IntPtr val = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(val.ToPointer());
+            __onexitbegin_app_domain = (void**)EncodePointer(val.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }

@@ -1,0 +1,97 @@
+/* Stand-in for the native runtime that src/Module1.cs imports (KERNEL32.dll and the C/C++ runtime,
+ * mapped to this library by src/Program.dll.config): pointer encoding, operator new/delete, the
+ * exception slots, and the stream primitives q* that the library calls.
+ * Memory comes from below 2 GB, because the library keeps native pointers in 4-byte ints. */
+#define _GNU_SOURCE
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/mman.h>
+
+#define COOKIE ((uintptr_t)0x2b992ddfa232u)
+
+void *EncodePointer(void *p) { return (void *)((uintptr_t)p ^ COOKIE); }
+void *DecodePointer(void *p) { return (void *)((uintptr_t)p ^ COOKIE); }
+
+/* Each block is mapped on its own, with its length in the 16 bytes before the caller's part. */
+void *new(unsigned int size)
+{
+    size_t total = (size_t)size + 16;
+#if defined(__x86_64__)
+    char *raw = mmap(NULL, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
+#else
+    char *raw = mmap((void *)0x10000000, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
+#endif
+    if (raw == MAP_FAILED || (uintptr_t)raw + total > 0x7fffffffu)
+        return NULL;
+    *(size_t *)raw = total;
+    return raw + 16;
+}
+void *NewArray(unsigned int size) { return new(size); }
+void delete(void *p)
+{
+    if (p)
+        munmap((char *)p - 16, *(size_t *)((char *)p - 16));
+}
+void DeleteArray(void *p) { delete(p); }
+
+void _invalid_parameter_noinfo_noreturn(void) { abort(); }
+void terminate(void) { abort(); }
+void _cexit(void) { fflush(NULL); }
+static __thread void *exception_slot, *exception_context_slot;
+void **__current_exception(void) { return &exception_slot; }
+void **__current_exception_context(void) { return &exception_context_slot; }
+
+/* Streams. A stream buffer holds its get area (eback, gptr, egptr) and put area (pbase, pptr,
+ * epptr); a string buffer adds its mode at 60. A string stream is its output part (a pointer to
+ * its ios part), the string buffer at 8, and the ios part (the buffer it reads and writes) at 80. */
+typedef struct { char *eback, *gptr, *egptr, *pbase, *pptr, *epptr; } streambuf;
+typedef struct { streambuf *rdbuf; int state; } ios;
+typedef struct { ios *base; } ostream;
+
+streambuf *qp(streambuf *b) { memset(b, 0, sizeof *b); return b; }
+void qd(streambuf *b) { memset(b, 0, sizeof *b); }
+char *qo(streambuf *b) { return b->eback; }
+char *qn(streambuf *b) { return b->gptr; }
+char *qg(streambuf *b) { return b->pptr; }
+void qk(streambuf *b, int n) { b->gptr += n; }
+ios *qf(ios *s) { s->rdbuf = NULL; s->state = 0; return s; }
+void qc(ios *s) { s->rdbuf = NULL; }
+ostream *qe(ostream *o, streambuf *b, unsigned char isstd, int vbase)
+{
+    o->base = (ios *)((char *)o + 80);
+    if (vbase)
+        qf(o->base);
+    o->base->rdbuf = b;
+    return o;
+}
+void qb(ostream *o) { o->base = NULL; }
+
+/* Writes n characters at the put position; the buffer doubles when full, and the get area
+ * always ends where the writing does. */
+ostream *qa(ostream *o, const char *s, long long n)
+{
+    streambuf *b = o->base->rdbuf;
+    if (b->pptr + n > b->epptr) {
+        long long used = b->pptr - b->pbase, size = (b->epptr - b->pbase) * 2;
+        if (size < used + n)
+            size = used + n + 64;
+        char *buf = NewArray((unsigned int)size);
+        if (!buf) {
+            o->base->state |= 4;
+            return o;
+        }
+        if (used)
+            memcpy(buf, b->pbase, used);
+        b->gptr = buf + (b->gptr - b->eback);
+        DeleteArray(b->pbase);
+        b->eback = b->pbase = buf;
+        b->pptr = buf + used;
+        b->epptr = buf + size;
+    }
+    memcpy(b->pptr, s, n);
+    b->pptr += n;
+    b->egptr = b->pptr;
+    return o;
+}
