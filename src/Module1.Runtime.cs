@@ -35,10 +35,18 @@ internal partial class Module1 {
     extern internal static unsafe CURLcode curl_easy_setopt(void* p0, int p1, void* p2);
 
     /// <summary>
-    /// The module constructor: the library starts once, when it is first used.
+    /// The module constructor: the library starts once, when it is first used. The start-up
+    /// variables get their initial values first.
     /// </summary>
     unsafe static Module1()
     {
+        ResetUninitializeRegistered();
+        ResetUninitializeDone();
+        ResetDefaultDomainFlag();
+        ResetPerAppDomainProgress();
+        ResetPerProcessProgress();
+        ResetVtablesProgress();
+        ResetNativeProgress();
         b.LanguageSupport languageSupport;
         ConstructLanguageSupport(&languageSupport);
         try
