@@ -38,7 +38,11 @@ internal partial class Module1 {
     /// The module constructor: the library starts once, when it is first used. The start-up
     /// variables get their initial values first.
     /// </summary>
-    unsafe static Module1()
+    static Module1()
+    {
+        StartModule();
+    }
+    internal unsafe static void StartModule()
     {
         ResetUninitializeRegistered();
         ResetUninitializeDone();

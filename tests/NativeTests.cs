@@ -118,20 +118,6 @@ public unsafe class NativeTests
         Module1.delete(stream, (uint)sizeof(CurlVerbose));
     }
 
-    private static void Start()
-    {
-        b.LanguageSupport support;
-        Module1.ConstructLanguageSupport(&support);
-        try
-        {
-            Module1.InitializeLanguageSupport(&support);
-        }
-        finally
-        {
-            Module1.DestroyLanguageSupport(&support);
-        }
-    }
-
     [Fact]
     public void AFailingStageThrowsItsMessage()
     {
@@ -140,7 +126,7 @@ public unsafe class NativeTests
         Assert.Equal(b.Progress.Finished, Module1.perAppDomainProgress);
         Module1.gx = false;
         Module1.__scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_initializing;
-        var error = Assert.Throws<b.ModuleLoadException>(() => Start());
+        var error = Assert.Throws<b.ModuleLoadException>(() => Module1.StartModule());
         Assert.Equal("The C++ module failed to load during native initialization.\n", error.Message);
         Assert.IsType<InvalidOperationException>(error.InnerException);
         Module1.__scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_initialized;
@@ -167,7 +153,7 @@ public unsafe class NativeTests
         Module1.DomainUnload(null, EventArgs.Empty);
         Assert.Equal(new[] { "Third", "Second", "First" }, calls);
         Assert.True(Module1.NeedsInitialization());
-        Start();
+        Module1.StartModule();
         Assert.False(Module1.NeedsInitialization());
     }
 
