@@ -8,6 +8,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/mman.h>
+#include <unistd.h>
 
 #define COOKIE ((uintptr_t)0x2b992ddfa232u)
 
@@ -21,7 +22,20 @@ void *new(unsigned int size)
 #if defined(__x86_64__)
     char *raw = mmap(NULL, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
 #else
-    char *raw = mmap((void *)0x10000000, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
+    /* No MAP_32BIT here: a rover walks the pages from 256 MB up to 2 GB, from the bottom again once
+     * at the top, and the block goes at the first place that is free (freed blocks come round again). */
+    static uintptr_t rover = 0x10000000;
+    size_t page = sysconf(_SC_PAGESIZE), span = (total + page - 1) / page * page;
+    char *raw = MAP_FAILED;
+    for (size_t tried = 0; raw == MAP_FAILED && tried < 0x70000000 / page; tried++) {
+        uintptr_t at = rover + span > 0x7fffffffu ? 0x10000000 : rover;
+        raw = mmap((void *)at, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_FIXED_NOREPLACE, -1, 0);
+        if (raw != MAP_FAILED && raw != (char *)at) {
+            munmap(raw, total);
+            raw = MAP_FAILED;
+        }
+        rover = at + (raw == MAP_FAILED ? page : span);
+    }
 #endif
     if (raw == MAP_FAILED || (uintptr_t)raw + total > 0x7fffffffu)
         return NULL;
