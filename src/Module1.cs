@@ -1639,7 +1639,7 @@ internal partial class Module1 {
                             // keeps pointing just past the last used slot.
                             ptr2 = (void**)((byte*)ptr2 + ((byte*)val2.ToPointer() - (byte*)ptr));
                             ptr = (void**)val2.ToPointer();
-                            *__pexit_list_size = *__pexit_list_size + 4;
+                            *__pexit_list_size = *__pexit_list_size + 2;
                         }
                     }
                     *ptr2 = (void*)func;

@@ -172,6 +172,19 @@ public unsafe class NativeTests
     }
 
     [Fact]
+    public void ExitListFallbackGrowthCountsOnlyTheSlotsItAdds()
+    {
+        // A full list this large asks for more than an int holds, so the fallback grows the block to size * 4 + 8 bytes.
+        uint size = 0x1FFFFFFC;
+        byte* block = (byte*)Marshal.AllocHGlobal(16).ToPointer();
+        void** begin = (void**)Module1.EncodePointer(block);
+        void** end = (void**)Module1.EncodePointer(block + 0x7FFFFFF0);
+        Assert.Equal(0, Module1._atexit_helper(&First, &size, &end, &begin));
+        Assert.Equal(0x7FFFFFF8u, size * 4);
+        Marshal.FreeHGlobal(new IntPtr(Module1.DecodePointer(begin)));
+    }
+
+    [Fact]
     public void LockCountsReferences()
     {
         int references = Module1.lockRefCount;
