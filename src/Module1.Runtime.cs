@@ -179,11 +179,11 @@ internal partial class Module1 {
     /// <summary>
     /// The string's characters: the inline buffer while the capacity is 15, else the heap buffer.
     /// </summary>
-    internal unsafe static sbyte* rl(std.ak* p)
+    internal unsafe static sbyte* StringChars(std._String_val* p)
     {
         return *(uint*)((byte*)p + 20) > 15U ? *(sbyte**)p : (sbyte*)p;
     }
-    internal static void hp()
+    internal static void _Throw_bad_array_new_length()
     {
         throw new OverflowException("bad array new length");
     }
@@ -195,7 +195,7 @@ internal partial class Module1 {
     /// <summary>
     /// Makes room for _Size characters and the terminator, keeping the text; returns the characters.
     /// </summary>
-    internal unsafe static sbyte* GrowString(std.u* p, uint _Size)
+    internal unsafe static sbyte* GrowString(std.basic_string* p, uint _Size)
     {
         uint capacity = *(uint*)((byte*)p + 20);
         if (_Size > capacity)
@@ -206,7 +206,7 @@ internal partial class Module1 {
             }
             uint newCapacity = Math.Max(_Size | 15U, capacity + capacity / 2);
             sbyte* ptr = AllocateChars(null, newCapacity + 1);
-            memmove(ptr, rl((std.ak*)p), *(uint*)((byte*)p + 16) + 1);
+            memmove(ptr, StringChars((std._String_val*)p), *(uint*)((byte*)p + 16) + 1);
             if (capacity > 15U)
             {
                 DeallocateChars(*(sbyte**)p, capacity + 1);
@@ -214,12 +214,12 @@ internal partial class Module1 {
             *(sbyte**)p = ptr;
             *(uint*)((byte*)p + 20) = newCapacity;
         }
-        return rl((std.ak*)p);
+        return StringChars((std._String_val*)p);
     }
     /// <summary>
     /// Appends _Count characters from _Ptr.
     /// </summary>
-    internal unsafe static std.u* kd(std.u* p, sbyte* _Ptr, uint _Count)
+    internal unsafe static std.basic_string* AppendString(std.basic_string* p, sbyte* _Ptr, uint _Count)
     {
         uint size = *(uint*)((byte*)p + 16);
         sbyte* chars = GrowString(p, size + _Count);
@@ -231,7 +231,7 @@ internal partial class Module1 {
     /// <summary>
     /// Appends _Count copies of _Ch.
     /// </summary>
-    internal unsafe static std.u* kd(std.u* p, uint _Count, sbyte _Ch)
+    internal unsafe static std.basic_string* AppendString(std.basic_string* p, uint _Count, sbyte _Ch)
     {
         uint size = *(uint*)((byte*)p + 16);
         sbyte* chars = GrowString(p, size + _Count);
@@ -246,7 +246,7 @@ internal partial class Module1 {
     /// <summary>
     /// Releases the heap buffer, if any, and leaves the string empty.
     /// </summary>
-    internal unsafe static void ik(std.u* p)
+    internal unsafe static void ClearString(std.basic_string* p)
     {
         uint capacity = *(uint*)((byte*)p + 20);
         if (capacity > 15U)
@@ -258,26 +258,26 @@ internal partial class Module1 {
     /// <summary>
     /// Copies _Right's text into the empty string p.
     /// </summary>
-    internal unsafe static void il(std.u* p, std.u* _Right)
+    internal unsafe static void CopyString(std.basic_string* p, std.basic_string* _Right)
     {
-        kd(p, rl((std.ak*)_Right), *(uint*)((byte*)_Right + 16));
+        AppendString(p, StringChars((std._String_val*)_Right), *(uint*)((byte*)_Right + 16));
     }
     /// <summary>
     /// Destroys a string stream given its ios part (at 80): its buffer, string buffer and output part.
     /// </summary>
-    internal unsafe static void kb(std.bc* p)
+    internal unsafe static void DestroyStringStreamFromIos(std.basic_ostringstream* p)
     {
-        std.ai* buffer = (std.ai*)((byte*)p - 72);
-        DeleteArray(qo(buffer));
-        qd(buffer);
-        qb((std.ag*)((byte*)p - 80));
+        std.basic_streambuf* buffer = (std.basic_streambuf*)((byte*)p - 72);
+        DeleteArray(streambuf_eback(buffer));
+        streambuf_destroy(buffer);
+        ostream_destroy((std.basic_ostream*)((byte*)p - 80));
     }
     internal unsafe static CurlVerbose* ConstructCurlVerbose(CurlVerbose* p)
     {
-        std.ai* buffer = (std.ai*)((byte*)p + 8);
-        qp(buffer);
+        std.basic_streambuf* buffer = (std.basic_streambuf*)((byte*)p + 8);
+        streambuf_construct(buffer);
         *(int*)((byte*)buffer + 60) = TranslateOpenMode(3);
-        qe((std.ag*)p, buffer, false, 1);
+        ostream_construct((std.basic_ostream*)p, buffer, false, 1);
         return p;
     }
     [System.Diagnostics.DebuggerStepThrough]
@@ -390,7 +390,7 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static string FetchServerInfo(string url)
     {
-        std.u body;
+        std.basic_string body;
         ResetString(&body);
         CurlVerbose* verbose = ConstructCurlVerbose((CurlVerbose*)@new((uint)sizeof(CurlVerbose)));
         byte[] urlBytes = Encoding.UTF8.GetBytes(url + "\0");
@@ -410,10 +410,10 @@ internal partial class Module1 {
         }
         curl_easy_cleanup(curl);
         curl_global_cleanup();
-        string text = new string(rl((std.ak*)&body), 0, *(int*)((byte*)&body + 16), Encoding.UTF8);
-        sbyte* trace = qo((std.ai*)((byte*)verbose + 8));
-        string traceText = trace == null ? "" : new string(trace, 0, (int)(qg((std.ai*)((byte*)verbose + 8)) - trace));
-        ik(&body);
+        string text = new string(StringChars((std._String_val*)&body), 0, *(int*)((byte*)&body + 16), Encoding.UTF8);
+        sbyte* trace = streambuf_eback((std.basic_streambuf*)((byte*)verbose + 8));
+        string traceText = trace == null ? "" : new string(trace, 0, (int)(streambuf_pptr((std.basic_streambuf*)((byte*)verbose + 8)) - trace));
+        ClearString(&body);
         DestroyCurlVerbose(verbose);
         delete(verbose, (uint)sizeof(CurlVerbose));
         if (result != CURLcode.CURLE_OK)

@@ -152,48 +152,48 @@ internal partial class Module1 {
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe std.ag * qa(
-        std.ag * p0,
+    extern internal static unsafe std.basic_ostream * ostream_write(
+        std.basic_ostream * p0,
         sbyte * p1,
         long p2);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe void qb(
-        std.ag * p0);
+    extern internal static unsafe void ostream_destroy(
+        std.basic_ostream * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe void qc(
-        std.ah * p0);
+    extern internal static unsafe void ios_destroy(
+        std.basic_ios * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe void qd(
-        std.ai * p0);
+    extern internal static unsafe void streambuf_destroy(
+        std.basic_streambuf * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe std.ag * qe(
-        std.ag * p0,
-        std.ai * p1,
+    extern internal static unsafe std.basic_ostream * ostream_construct(
+        std.basic_ostream * p0,
+        std.basic_streambuf * p1,
         [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool p2,
         int p3);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe std.ah * qf(
-        std.ah * p0);
+    extern internal static unsafe std.basic_ios * ios_construct(
+        std.basic_ios * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe sbyte * qg(
-        std.ai * p0);
+    extern internal static unsafe sbyte * streambuf_pptr(
+        std.basic_streambuf * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qh(
-        std.ai * p0,
+        std.basic_streambuf * p0,
         sbyte * p1,
         sbyte * p2,
         sbyte * p3);
@@ -201,53 +201,53 @@ internal partial class Module1 {
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte * qi(
-        std.ai * p0);
+        std.basic_streambuf * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qj(
-        std.ai * p0,
+        std.basic_streambuf * p0,
         sbyte * p1,
         sbyte * p2,
         sbyte * p3);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe void qk(
-        std.ai * p0,
+    extern internal static unsafe void streambuf_gbump(
+        std.basic_streambuf * p0,
         int p1);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte * ql(
-        std.ai * p0);
+        std.basic_streambuf * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe sbyte * qm(
-        std.ai * p0);
+        std.basic_streambuf * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe sbyte * qn(
-        std.ai * p0);
+    extern internal static unsafe sbyte * streambuf_gptr(
+        std.basic_streambuf * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe sbyte * qo(
-        std.ai * p0);
+    extern internal static unsafe sbyte * streambuf_eback(
+        std.basic_streambuf * p0);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
     extern internal static unsafe void qh(
-        std.ai * p0,
+        std.basic_streambuf * p0,
         sbyte * p1,
         sbyte * p2);
     [System.Runtime.InteropServices.DllImport("mrnative", CallingConvention=CallingConvention.ThisCall, SetLastError=true)]
     [MethodImplAttribute((System.Runtime.CompilerServices.MethodImplOptions)(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged))]
     [SuppressUnmanagedCodeSecurity]
-    extern internal static unsafe std.ai * qp(
-        std.ai * p0);
+    extern internal static unsafe std.basic_streambuf * streambuf_construct(
+        std.basic_streambuf * p0);
     [System.Runtime.InteropServices.DllImport("libcurl", CallingConvention=CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -395,23 +395,23 @@ internal partial class Module1 {
         handle.Free();
         *(int*)p = 0;
     }
-    internal unsafe static void DeleteCharBuffer(msclr.interop.details.v* p)
+    internal unsafe static void DeleteCharBuffer(msclr.interop.details.char_buffer* p)
     {
         DeleteArray((void*)*(int*)p);
     }
-    internal unsafe static void DestroyAllocator(std.aj* p)
+    internal unsafe static void DestroyAllocator(std.allocator* p)
     {}
-    internal unsafe static void DestroyStringBuffer(std.ak._Bxty* p)
+    internal unsafe static void DestroyStringBuffer(std._String_val._Bxty* p)
     {}
     /// <summary>
     /// Reports 2147483647 as the largest size, which keeps lengths within the positive int range
     /// used by the offset fields.
     /// </summary>
-    internal unsafe static uint MaxStringSize(std.u* p)
+    internal unsafe static uint MaxStringSize(std.basic_string* p)
     {
         return 2147483647U;
     }
-    internal unsafe static sbyte* AllocateChars(std.am* p, uint _Count)
+    internal unsafe static sbyte* AllocateChars(std.allocator* p, uint _Count)
     {
         // A zero count yields null without allocating. Counts of 4096 bytes or more go through the
         // aligned path, and smaller counts use plain @new. The two kinds must therefore be
@@ -424,10 +424,11 @@ internal partial class Module1 {
         // for the raw pointer.
         uint _Block_size = _Bytes + 35U;
         // The unsigned addition wraps for requests near uint.MaxValue. A sum no larger than the
-        // input means overflow, and hp() is called instead of allocating too little.
+        // input means overflow, and _Throw_bad_array_new_length() is called instead of allocating
+        // too little.
         if (_Block_size <= _Bytes)
         {
-            hp();
+            _Throw_bad_array_new_length();
         }
         
         void* _Ptr = @new(_Block_size);
@@ -755,7 +756,7 @@ internal partial class Module1 {
     internal unsafe static uint WriteCallback(void* contents, uint size, uint nmemb, void* userp)
     {
         uint num = size * nmemb;
-        kd((std.u*)userp, (sbyte*)contents, num);
+        AppendString((std.basic_string*)userp, (sbyte*)contents, num);
         return num;
     }
     /// <summary>
@@ -769,41 +770,41 @@ internal partial class Module1 {
         case curl_infotype.CURLINFO_TEXT:
         case curl_infotype.CURLINFO_HEADER_IN:
         case curl_infotype.CURLINFO_HEADER_OUT:
-            qa((std.ag*)userptr, data, size);
+            ostream_write((std.basic_ostream*)userptr, data, size);
             break;
         }
         return 0;
     }
     internal unsafe static void DestroyCurlVerbose(CurlVerbose* p)
     {
-        kb((std.bc*)((byte*)p + 80));
-        qc((std.ah*)((byte*)p + 80));
+        DestroyStringStreamFromIos((std.basic_ostringstream*)((byte*)p + 80));
+        ios_destroy((std.basic_ios*)((byte*)p + 80));
     }
-    internal unsafe static void DestroyStringStream(std.bc* p)
+    internal unsafe static void DestroyStringStream(std.basic_ostringstream* p)
     {
-        kb((std.bc*)((byte*)p + 80));
-        qc((std.ah*)((byte*)p + 80));
+        DestroyStringStreamFromIos((std.basic_ostringstream*)((byte*)p + 80));
+        ios_destroy((std.basic_ios*)((byte*)p + 80));
     }
     /// <summary>
     /// Tries to step the get pointer back one character. It returns _Meta on success, 0 when _Meta
     /// is -1 (step back without writing), and -1 on failure.
     /// </summary>
-    internal unsafe static int PutBackFail(std.bd* p, int _Meta)
+    internal unsafe static int PutBackFail(std.basic_stringbuf* p, int _Meta)
     {
-        sbyte* ptr = qn((std.ai*)p);
+        sbyte* ptr = streambuf_gptr((std.basic_streambuf*)p);
         // Stepping back is only possible when a current position exists and lies after the start
         // of the buffer.
-        if (ptr != null && ptr > qo((std.ai*)p))
+        if (ptr != null && ptr > streambuf_eback((std.basic_streambuf*)p))
         {
             // Allowed when no character is supplied, when the supplied character equals the one
             // already before the pointer, or when bit 2 of the mode at offset 60 is clear. Only
             // that last case permits overwriting a different character.
             if (-1 == _Meta || (sbyte)_Meta == *(sbyte*)((int)ptr - 1) || (*(int*)((byte*)p + 60) & 2) == 0)
             {
-                qk((std.ai*)p, -1);
+                streambuf_gbump((std.basic_streambuf*)p, -1);
                 if (-1 != _Meta)
                 {
-                    *qn((std.ai*)p) = (sbyte)_Meta;
+                    *streambuf_gptr((std.basic_streambuf*)p) = (sbyte)_Meta;
                 }
                 return (_Meta != -1) ? _Meta : 0;
             }
@@ -812,25 +813,25 @@ internal partial class Module1 {
         return -1;
     }
     /// <summary>
-    /// Assigning a string to itself is a no-op. Without this check, ik would clear the source
-    /// before il copies from it.
+    /// Assigning a string to itself is a no-op. Without this check, ClearString would clear the
+    /// source before CopyString copies from it.
     /// </summary>
-    internal unsafe static std.u* AssignString(std.u* p, std.u* _Right)
+    internal unsafe static std.basic_string* AssignString(std.basic_string* p, std.basic_string* _Right)
     {
         if (p == _Right)
         {
             return p;
         }
         
-        ik((std.u*)p);
-        il((std.u*)p, (std.u*)_Right);
+        ClearString((std.basic_string*)p);
+        CopyString((std.basic_string*)p, (std.basic_string*)_Right);
         return p;
     }
     /// <summary>
     /// Returns the string to the empty short form: length 0 at offset 16, capacity 15 at offset 20,
     /// and a terminating zero in the first byte of the inline buffer.
     /// </summary>
-    internal unsafe static void ResetString(std.u* p)
+    internal unsafe static void ResetString(std.basic_string* p)
     {
         *(int*)((byte*)p + 16) = 0;
         *(int*)((byte*)p + 20) = 15;
@@ -1219,17 +1220,17 @@ internal partial class Module1 {
     /// Shrinking only moves the length at offset 16 and writes a terminator at the new end; no
     /// memory is released. Growing appends (_New_size - current length) copies of _Ch.
     /// </summary>
-    internal unsafe static void ResizeString(std.u* p, uint _New_size, sbyte _Ch)
+    internal unsafe static void ResizeString(std.basic_string* p, uint _New_size, sbyte _Ch)
     {
         uint num = (uint)(*(int*)((byte*)p + 16));
         if (_New_size <= num)
         {
             *(int*)((byte*)p + 16) = (int)_New_size;
-            *((sbyte*)rl((std.ak*)p) + _New_size) = 0;
+            *((sbyte*)StringChars((std._String_val*)p) + _New_size) = 0;
         }
         else
         {
-            kd((std.u*)p, _New_size - num, _Ch);
+            AppendString((std.basic_string*)p, _New_size - num, _Ch);
         }
     }
     /// <summary>

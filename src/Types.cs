@@ -19,7 +19,7 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Sequential, Size = 72)] internal struct MrUser { }
 [StructLayout(LayoutKind.Sequential, Size = 1)] internal struct PCIdentifier { }
 [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct DynamoDbBatchWrite { }
-// A string stream (std.bc) that collects libcurl's trace.
+// A string stream (std.basic_ostringstream) that collects libcurl's trace.
 [StructLayout(LayoutKind.Sequential, Size = 96)] internal struct CurlVerbose { }
 
 internal enum CURLcode
@@ -88,25 +88,24 @@ internal class Entrada
 namespace std
 {
     // Native string: 16-byte inline buffer (or the heap pointer), length at 16, capacity at 20.
-    [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct u { }
-    [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct ak
+    [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct basic_string { }
+    [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct _String_val
     {
         [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct _Bxty { }
     }
-    [StructLayout(LayoutKind.Sequential, Size = 1)] internal struct aj { }
-    [StructLayout(LayoutKind.Sequential, Size = 1)] internal struct am { }
+    [StructLayout(LayoutKind.Sequential, Size = 1)] internal struct allocator { }
     // Output stream, ios part, stream buffer, string stream and string buffer (see stubs/native.c).
-    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct ag { }
-    [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct ah { }
-    [StructLayout(LayoutKind.Sequential, Size = 48)] internal struct ai { }
-    [StructLayout(LayoutKind.Sequential, Size = 96)] internal struct bc { }
-    [StructLayout(LayoutKind.Sequential, Size = 64)] internal struct bd { }
+    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct basic_ostream { }
+    [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct basic_ios { }
+    [StructLayout(LayoutKind.Sequential, Size = 48)] internal struct basic_streambuf { }
+    [StructLayout(LayoutKind.Sequential, Size = 96)] internal struct basic_ostringstream { }
+    [StructLayout(LayoutKind.Sequential, Size = 64)] internal struct basic_stringbuf { }
 }
 
 namespace msclr.interop.details
 {
     // A char buffer: its native pointer as a 4-byte int.
-    [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct v { }
+    [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct char_buffer { }
 }
 
 namespace b

@@ -1,6 +1,6 @@
 /* Stand-in for the native runtime that src/Module1.cs imports (KERNEL32.dll and the C/C++ runtime,
  * mapped to this library by src/Program.dll.config): pointer encoding, operator new/delete, the
- * exception slots, and the stream primitives q* that the library calls.
+ * exception slots, and the stream primitives that the library calls.
  * Memory comes from below 2 GB, because the library keeps native pointers in 4-byte ints. */
 #define _GNU_SOURCE
 #include <stdint.h>
@@ -64,27 +64,27 @@ typedef struct { char *eback, *gptr, *egptr, *pbase, *pptr, *epptr; } streambuf;
 typedef struct { streambuf *rdbuf; int state; } ios;
 typedef struct { ios *base; } ostream;
 
-streambuf *qp(streambuf *b) { memset(b, 0, sizeof *b); return b; }
-void qd(streambuf *b) { memset(b, 0, sizeof *b); }
-char *qo(streambuf *b) { return b->eback; }
-char *qn(streambuf *b) { return b->gptr; }
-char *qg(streambuf *b) { return b->pptr; }
-void qk(streambuf *b, int n) { b->gptr += n; }
-ios *qf(ios *s) { s->rdbuf = NULL; s->state = 0; return s; }
-void qc(ios *s) { s->rdbuf = NULL; }
-ostream *qe(ostream *o, streambuf *b, unsigned char isstd, int vbase)
+streambuf *streambuf_construct(streambuf *b) { memset(b, 0, sizeof *b); return b; }
+void streambuf_destroy(streambuf *b) { memset(b, 0, sizeof *b); }
+char *streambuf_eback(streambuf *b) { return b->eback; }
+char *streambuf_gptr(streambuf *b) { return b->gptr; }
+char *streambuf_pptr(streambuf *b) { return b->pptr; }
+void streambuf_gbump(streambuf *b, int n) { b->gptr += n; }
+ios *ios_construct(ios *s) { s->rdbuf = NULL; s->state = 0; return s; }
+void ios_destroy(ios *s) { s->rdbuf = NULL; }
+ostream *ostream_construct(ostream *o, streambuf *b, unsigned char isstd, int vbase)
 {
     o->base = (ios *)((char *)o + 80);
     if (vbase)
-        qf(o->base);
+        ios_construct(o->base);
     o->base->rdbuf = b;
     return o;
 }
-void qb(ostream *o) { o->base = NULL; }
+void ostream_destroy(ostream *o) { o->base = NULL; }
 
 /* Writes n characters at the put position; the buffer doubles when full, and the get area
  * always ends where the writing does. */
-ostream *qa(ostream *o, const char *s, long long n)
+ostream *ostream_write(ostream *o, const char *s, long long n)
 {
     streambuf *b = o->base->rdbuf;
     if (b->pptr + n > b->epptr) {

@@ -15,7 +15,7 @@ public unsafe class NativeTests
     private static void Second() => calls.Add("Second");
     private static void Third() => calls.Add("Third");
 
-    private static string Text(std.u* s) => new string(Module1.rl((std.ak*)s), 0, *(int*)((byte*)s + 16));
+    private static string Text(std.basic_string* s) => new string(Module1.StringChars((std._String_val*)s), 0, *(int*)((byte*)s + 16));
 
     [Fact]
     public void MachineIdHashesThisMachinesValues()
@@ -36,7 +36,7 @@ public unsafe class NativeTests
     [Fact]
     public void TransferBuffersCollectBodyAndTrace()
     {
-        std.u body;
+        std.basic_string body;
         Module1.ResetString(&body);
         fixed (byte* data = Encoding.ASCII.GetBytes("0123456789abcdefXYZ"))
         {
@@ -47,20 +47,20 @@ public unsafe class NativeTests
             {
                 Assert.Equal(0, Module1.DebugCallback(null, type, (sbyte*)data + (int)type, 1, verbose));
             }
-            std.ai* buffer = (std.ai*)((byte*)verbose + 8);
-            Assert.Equal("012", new string(Module1.qo(buffer), 0, (int)(Module1.qg(buffer) - Module1.qo(buffer))));
+            std.basic_streambuf* buffer = (std.basic_streambuf*)((byte*)verbose + 8);
+            Assert.Equal("012", new string(Module1.streambuf_eback(buffer), 0, (int)(Module1.streambuf_pptr(buffer) - Module1.streambuf_eback(buffer))));
             Module1.DestroyCurlVerbose(verbose);
             Module1.delete(verbose, (uint)sizeof(CurlVerbose));
         }
         Assert.Equal("0123456789abcdefXYZ0123", Text(&body));
-        Module1.ik(&body);
+        Module1.ClearString(&body);
         Assert.Equal(15, *(int*)((byte*)&body + 20));
     }
 
     [Fact]
     public void NativeStringsGrowAndShrink()
     {
-        std.u a, b;
+        std.basic_string a, b;
         Module1.ResetString(&a);
         Module1.ResetString(&b);
         Module1.ResizeString(&a, 40, (sbyte)'x');
@@ -69,14 +69,14 @@ public unsafe class NativeTests
         Assert.Equal(new string('x', 40), Text(&b));
         Module1.ResizeString(&a, 3, 0);
         Assert.Equal("xxx", Text(&a));
-        Assert.Equal(0, Module1.rl((std.ak*)&a)[3]);
+        Assert.Equal(0, Module1.StringChars((std._String_val*)&a)[3]);
         Module1.AssignString(&a, &a);
         Assert.Equal("xxx", Text(&a));
         Module1.AssignString(&b, &a);
         Assert.Equal("xxx", Text(&b));
         Assert.Equal(2147483647U, Module1.MaxStringSize(&a));
-        Module1.ik(&a);
-        Module1.ik(&b);
+        Module1.ClearString(&a);
+        Module1.ClearString(&b);
     }
 
     [Fact]
@@ -88,7 +88,7 @@ public unsafe class NativeTests
         long padding = aligned - (byte*)*(int*)(aligned - 4);
         Assert.InRange(padding, 4L, 35L);
         Module1.delete((void*)*(int*)(aligned - 4), 5035);
-        msclr.interop.details.v buffer;
+        msclr.interop.details.char_buffer buffer;
         *(int*)&buffer = (int)Module1.NewArray(16);
         Module1.DeleteCharBuffer(&buffer);
     }
@@ -98,23 +98,23 @@ public unsafe class NativeTests
     {
         Assert.Equal(new[] { 2, 0, 30 }, new[] { Module1.TranslateOpenMode(1), Module1.TranslateOpenMode(3), Module1.TranslateOpenMode(12) });
         CurlVerbose* stream = Module1.ConstructCurlVerbose((CurlVerbose*)Module1.@new((uint)sizeof(CurlVerbose)));
-        std.ai* buffer = (std.ai*)((byte*)stream + 8);
-        std.bd* stringBuffer = (std.bd*)buffer;
+        std.basic_streambuf* buffer = (std.basic_streambuf*)((byte*)stream + 8);
+        std.basic_stringbuf* stringBuffer = (std.basic_stringbuf*)buffer;
         fixed (byte* text = Encoding.ASCII.GetBytes("abc"))
         {
-            Module1.qa((std.ag*)stream, (sbyte*)text, 3);
+            Module1.ostream_write((std.basic_ostream*)stream, (sbyte*)text, 3);
         }
         Assert.Equal(-1, Module1.PutBackFail(stringBuffer, 'a'));
-        Module1.qk(buffer, 2);
+        Module1.streambuf_gbump(buffer, 2);
         Assert.Equal('b', Module1.PutBackFail(stringBuffer, 'b'));
         Assert.Equal(0, Module1.PutBackFail(stringBuffer, -1));
-        Module1.qk(buffer, 1);
+        Module1.streambuf_gbump(buffer, 1);
         *(int*)((byte*)buffer + 60) = 2;
         Assert.Equal(-1, Module1.PutBackFail(stringBuffer, 'z'));
         *(int*)((byte*)buffer + 60) = 0;
         Assert.Equal('z', Module1.PutBackFail(stringBuffer, 'z'));
-        Assert.Equal((sbyte)'z', *Module1.qn(buffer));
-        Module1.DestroyStringStream((std.bc*)stream);
+        Assert.Equal((sbyte)'z', *Module1.streambuf_gptr(buffer));
+        Module1.DestroyStringStream((std.basic_ostringstream*)stream);
         Module1.delete(stream, (uint)sizeof(CurlVerbose));
     }
 
