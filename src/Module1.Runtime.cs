@@ -68,14 +68,14 @@ internal partial class Module1 {
     internal unsafe static void pl(b.LanguageSupport* p)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
-        SetString((af*)p, "The C++ module failed to load during vtable initialization.\n");
+        SetString((gcroot<string>*)p, "The C++ module failed to load during vtable initialization.\n");
         vtablesProgress = b.Progress.Started;
         vtablesProgress = b.Progress.Finished;
         if (isDefaultDomain)
         {
             InitializeDefaultDomain(p);
         }
-        SetString((af*)p, "The C++ module failed to load during native initialization.\n");
+        SetString((gcroot<string>*)p, "The C++ module failed to load during native initialization.\n");
         nativeProgress = b.Progress.Started;
         if (ot() && !gx)
         {
@@ -89,14 +89,14 @@ internal partial class Module1 {
             __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_initialized;
         }
         nativeProgress = b.Progress.Finished;
-        SetString((af*)p, "The C++ module failed to load during process initialization.\n");
+        SetString((gcroot<string>*)p, "The C++ module failed to load during process initialization.\n");
         perProcessProgress = b.Progress.Started;
         if (ot() && !gx)
         {
             gx = _initatexit_m() != 0;
         }
         perProcessProgress = b.Progress.Finished;
-        SetString((af*)p, "The C++ module failed to load during appdomain initialization.\n");
+        SetString((gcroot<string>*)p, "The C++ module failed to load during appdomain initialization.\n");
         perAppDomainProgress = b.Progress.Started;
         if (os() && !gq)
         {
@@ -172,8 +172,8 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static DynamoDbBatchWrite* lq(DynamoDbBatchWrite* p)
     {
-        AllocBatchWrite((bl*)p);
-        SetBatchWrite((bl*)p, (DocumentBatchWrite)((Table)Table.LoadTable(new AmazonDynamoDBClient(), "mrapp")).CreateBatchWrite());
+        AllocBatchWrite((gcroot<DocumentBatchWrite>*)p);
+        SetBatchWrite((gcroot<DocumentBatchWrite>*)p, (DocumentBatchWrite)((Table)Table.LoadTable(new AmazonDynamoDBClient(), "mrapp")).CreateBatchWrite());
         return p;
     }
     /// <summary>
@@ -282,14 +282,14 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static ae* AllocRegion(ae* p)
+    internal unsafe static gcroot<RegionEndpoint>* AllocRegion(gcroot<RegionEndpoint>* p)
     {
         *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         return p;
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static ae* SetRegion(ae* p, RegionEndpoint t)
+    internal unsafe static gcroot<RegionEndpoint>* SetRegion(gcroot<RegionEndpoint>* p, RegionEndpoint t)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Target = t;
@@ -297,14 +297,14 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static x* AllocDynamoDbClient(x* p)
+    internal unsafe static gcroot<AmazonDynamoDBClient>* AllocDynamoDbClient(gcroot<AmazonDynamoDBClient>* p)
     {
         *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         return p;
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static w* AllocTable(w* p)
+    internal unsafe static gcroot<Table>* AllocTable(gcroot<Table>* p)
     {
         *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         return p;
@@ -316,34 +316,34 @@ internal partial class Module1 {
     {
         *(byte*)p = 0;
         *((byte*)p + 36) = 0;
-        AllocRegion((ae*)((byte*)p + 4));
+        AllocRegion((gcroot<RegionEndpoint>*)((byte*)p + 4));
         for (int offset = 16; offset <= 28; offset += 4)
         {
-            AllocString((af*)((byte*)p + offset));
+            AllocString((gcroot<string>*)((byte*)p + offset));
         }
-        AllocCognitoUser((ad*)((byte*)p + 32));
-        AllocServerType((ac*)((byte*)p + 40));
-        AllocServerInstance((ab*)((byte*)p + 44));
-        AllocServerInfo((y*)((byte*)p + 56));
-        AllocDynamoDbClient((x*)((byte*)p + 60));
-        AllocTable((w*)((byte*)p + 64));
-        AllocTable((w*)((byte*)p + 68));
+        AllocCognitoUser((gcroot<CognitoUser>*)((byte*)p + 32));
+        AllocServerType((gcroot<Type>*)((byte*)p + 40));
+        AllocServerInstance((gcroot<object>*)((byte*)p + 44));
+        AllocServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56));
+        AllocDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60));
+        AllocTable((gcroot<Table>*)((byte*)p + 64));
+        AllocTable((gcroot<Table>*)((byte*)p + 68));
         return p;
     }
     internal unsafe static void DestroyMrUser(MrUser* p)
     {
-        FreeTable((w*)((byte*)p + 68));
-        FreeTable((w*)((byte*)p + 64));
-        FreeDynamoDbClient((x*)((byte*)p + 60));
-        FreeServerInfo((y*)((byte*)p + 56));
-        FreeServerInstance((ab*)((byte*)p + 44));
-        FreeServerType((ac*)((byte*)p + 40));
-        FreeCognitoUser((ad*)((byte*)p + 32));
+        FreeTable((gcroot<Table>*)((byte*)p + 68));
+        FreeTable((gcroot<Table>*)((byte*)p + 64));
+        FreeDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60));
+        FreeServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56));
+        FreeServerInstance((gcroot<object>*)((byte*)p + 44));
+        FreeServerType((gcroot<Type>*)((byte*)p + 40));
+        FreeCognitoUser((gcroot<CognitoUser>*)((byte*)p + 32));
         for (int offset = 16; offset <= 28; offset += 4)
         {
-            FreeString((af*)((byte*)p + offset));
+            FreeString((gcroot<string>*)((byte*)p + offset));
         }
-        FreeRegion((ae*)((byte*)p + 4));
+        FreeRegion((gcroot<RegionEndpoint>*)((byte*)p + 4));
     }
     /// <summary>
     /// Signs the user in and loads the session: settings (MRAPP_SETTINGS, else settings.json beside
@@ -358,29 +358,29 @@ internal partial class Module1 {
         {
             string path = Environment.GetEnvironmentVariable("MRAPP_SETTINGS") ?? Path.Combine(Path.GetDirectoryName(typeof(Module1).Assembly.Location), "settings.json");
             Dictionary<string, string> settings = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path));
-            SetString((af*)((byte*)p + 20), settings["Empresa"]);
-            SetRegion((ae*)((byte*)p + 4), RegionEndpoint.GetBySystemName(settings["Region"]));
-            SetString((af*)((byte*)p + 16), settings["IdentityPoolId"]);
+            SetString((gcroot<string>*)((byte*)p + 20), settings["Empresa"]);
+            SetRegion((gcroot<RegionEndpoint>*)((byte*)p + 4), RegionEndpoint.GetBySystemName(settings["Region"]));
+            SetString((gcroot<string>*)((byte*)p + 16), settings["IdentityPoolId"]);
             PCIdentifier pcIdentifier;
-            SetString((af*)((byte*)p + 24), GetMachineId(&pcIdentifier));
+            SetString((gcroot<string>*)((byte*)p + 24), GetMachineId(&pcIdentifier));
             CognitoUser cognitoUser = new CognitoUser(user);
             cognitoUser.StartWithSrpAuthAsync(new InitiateSrpAuthRequest { Password = password }).GetAwaiter().GetResult();
-            SetCognitoUser((ad*)((byte*)p + 32), cognitoUser);
+            SetCognitoUser((gcroot<CognitoUser>*)((byte*)p + 32), cognitoUser);
             // A relative URL is read beside the settings file.
             string url = new Uri(new Uri(Path.GetFullPath(path)), settings["ServerInfoUrl"]).AbsoluteUri;
             ServerInfoResponse3 serverInfo = JsonConvert.DeserializeObject<ServerInfoResponse3>(FetchServerInfo(url));
-            SetServerInfo((y*)((byte*)p + 56), serverInfo);
+            SetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56), serverInfo);
             *(byte*)p = (byte)(serverInfo.ServerInfo != null && !string.IsNullOrEmpty(serverInfo.ServerInfo.Url) ? 1 : 0);
             Type serverType = Type.GetType(settings["ServerType"], true);
-            SetServerType((ac*)((byte*)p + 40), serverType);
-            SetServerInstance((ab*)((byte*)p + 44), Activator.CreateInstance(serverType));
-            SetString((af*)((byte*)p + 28), "");
+            SetServerType((gcroot<Type>*)((byte*)p + 40), serverType);
+            SetServerInstance((gcroot<object>*)((byte*)p + 44), Activator.CreateInstance(serverType));
+            SetString((gcroot<string>*)((byte*)p + 28), "");
             *((byte*)p + 36) = 1;
             return true;
         }
         catch (System.Exception ex)
         {
-            SetString((af*)((byte*)p + 28), ex.Message);
+            SetString((gcroot<string>*)((byte*)p + 28), ex.Message);
             return false;
         }
     }

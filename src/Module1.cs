@@ -345,14 +345,14 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static Amazon.CognitoIdentity.CognitoAWSCredentials GetAwsCredentials(MrUser* p)
     {
-        return GetCognitoUser((ad*)((byte*)p + 32)).GetCognitoAWSCredentials(GetString((af*)((byte*)p + 16)), GetRegion((ae*)((byte*)p + 4)));
+        return GetCognitoUser((gcroot<CognitoUser>*)((byte*)p + 32)).GetCognitoAWSCredentials(GetString((gcroot<string>*)((byte*)p + 16)), GetRegion((gcroot<RegionEndpoint>*)((byte*)p + 4)));
     }
     internal unsafe static string GetDeviceId(MrUser* p)
     {
-        return GetString((af*)((byte*)p + 24));
+        return GetString((gcroot<string>*)((byte*)p + 24));
     }
     [SecuritySafeCritical]
-    internal unsafe static Amazon.Extensions.CognitoAuthentication.CognitoUser GetCognitoUser(ad* p)
+    internal unsafe static Amazon.Extensions.CognitoAuthentication.CognitoUser GetCognitoUser(gcroot<CognitoUser>* p)
     {
         // The int at p is a GCHandle value. Converting it back only works while that handle has
         // not been freed.
@@ -360,7 +360,7 @@ internal partial class Module1 {
     }
     [SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal unsafe static ad* SetCognitoUser(ad* p, Amazon.Extensions.CognitoAuthentication.CognitoUser t)
+    internal unsafe static gcroot<CognitoUser>* SetCognitoUser(gcroot<CognitoUser>* p, Amazon.Extensions.CognitoAuthentication.CognitoUser t)
     {
         // Replaces the handle's target in place; the handle value stored at p stays the same.
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
@@ -368,18 +368,18 @@ internal partial class Module1 {
         return p;
     }
     [SecuritySafeCritical]
-    internal unsafe static RegionEndpoint GetRegion(ae* p)
+    internal unsafe static RegionEndpoint GetRegion(gcroot<RegionEndpoint>* p)
     {
         return (RegionEndpoint)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [SecuritySafeCritical]
-    internal unsafe static string GetString(af* p)
+    internal unsafe static string GetString(gcroot<string>* p)
     {
         return (string)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static af* SetString(af* p, string t)
+    internal unsafe static gcroot<string>* SetString(gcroot<string>* p, string t)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Target = t;
@@ -387,7 +387,7 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeString(af* p)
+    internal unsafe static void FreeString(gcroot<string>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         // The handle is freed and the slot zeroed, so a later read of this field finds 0 instead
@@ -455,7 +455,7 @@ internal partial class Module1 {
     {
         if (data == "Empresa")
         {
-            return GetString((af*)((byte*)p + 20));
+            return GetString((gcroot<string>*)((byte*)p + 20));
         }
         else if (data == "Version")
         {
@@ -479,7 +479,7 @@ internal partial class Module1 {
         }
         else if (data == "LastError")
         {
-            return GetString((af*)((byte*)p + 28));
+            return GetString((gcroot<string>*)((byte*)p + 28));
         }
         else if (data == "IsServer")
         {
@@ -496,11 +496,11 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static void EnsureDynamoDb(MrUser* p)
     {
-        if (GetDynamoDbClient((x*)((byte*)p + 60)) == null)
+        if (GetDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60)) == null)
         {
-            SetDynamoDbClient((x*)((byte*)p + 60), new AmazonDynamoDBClient(GetAwsCredentials((MrUser*)p), GetRegion((ae*)((byte*)p + 4))));
-            SetTable((w*)((byte*)p + 64), (Table)Table.LoadTable(GetDynamoDbClient((x*)((byte*)p + 60)), "mrapp"));
-            SetTable((w*)((byte*)p + 68), (Table)Table.LoadTable(GetDynamoDbClient((x*)((byte*)p + 60)), "mrcat"));
+            SetDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60), new AmazonDynamoDBClient(GetAwsCredentials((MrUser*)p), GetRegion((gcroot<RegionEndpoint>*)((byte*)p + 4))));
+            SetTable((gcroot<Table>*)((byte*)p + 64), (Table)Table.LoadTable(GetDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60)), "mrapp"));
+            SetTable((gcroot<Table>*)((byte*)p + 68), (Table)Table.LoadTable(GetDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60)), "mrcat"));
         }
     }
     /// <summary>
@@ -519,7 +519,7 @@ internal partial class Module1 {
             val12.ExpressionAttributeNames = new Dictionary<string, string>();
             val12.ExpressionAttributeNames.Add("#ID", "pk");
             putItemOperationConfig8.ConditionalExpression = val12;
-            Document val13 = GetTable((w*)((byte*)p + 64)).PutItem(item4, putItemOperationConfig8);
+            Document val13 = GetTable((gcroot<Table>*)((byte*)p + 64)).PutItem(item4, putItemOperationConfig8);
             return "Ok";
         }
         catch (ConditionalCheckFailedException)
@@ -543,7 +543,7 @@ internal partial class Module1 {
             EnsureDynamoDb((MrUser*)p);
             Document item4 = Document.FromJson(jSon);
             PutItemOperationConfig putItemOperationConfig8 = new PutItemOperationConfig();
-            Document val9 = GetTable((w*)((byte*)p + 64)).PutItem(item4, putItemOperationConfig8);
+            Document val9 = GetTable((gcroot<Table>*)((byte*)p + 64)).PutItem(item4, putItemOperationConfig8);
             return "Ok";
         }
         catch (System.Exception ex11)
@@ -558,7 +558,7 @@ internal partial class Module1 {
             EnsureDynamoDb((MrUser*)p);
             Document item4 = Document.FromJson(jSon);
             UpdateItemOperationConfig updateItemOperationConfig8 = new UpdateItemOperationConfig();
-            Document val9 = GetTable((w*)((byte*)p + 64)).UpdateItem(item4, updateItemOperationConfig8);
+            Document val9 = GetTable((gcroot<Table>*)((byte*)p + 64)).UpdateItem(item4, updateItemOperationConfig8);
             return "Ok";
         }
         catch (ResourceNotFoundException val11)
@@ -581,7 +581,7 @@ internal partial class Module1 {
             EnsureDynamoDb((MrUser*)p);
             Document item4 = Document.FromJson(jSon);
             UpdateItemOperationConfig updateItemOperationConfig8 = new UpdateItemOperationConfig();
-            Document val9 = GetTable((w*)((byte*)p + 68)).UpdateItem(item4, updateItemOperationConfig8);
+            Document val9 = GetTable((gcroot<Table>*)((byte*)p + 68)).UpdateItem(item4, updateItemOperationConfig8);
             return "Ok";
         }
         catch (ResourceNotFoundException val11)
@@ -603,7 +603,7 @@ internal partial class Module1 {
         {
             EnsureDynamoDb((MrUser*)p);
             DeleteItemOperationConfig deleteItemOperationConfig5 = new DeleteItemOperationConfig();
-            GetTable((w*)((byte*)p + 64))
+            GetTable((gcroot<Table>*)((byte*)p + 64))
                 .DeleteItem((Primitive)pk, (Primitive)sk, deleteItemOperationConfig5);
             return "Ok";
         }
@@ -618,7 +618,7 @@ internal partial class Module1 {
         {
             EnsureDynamoDb((MrUser*)p);
             GetItemOperationConfig getItemOperationConfig5 = new GetItemOperationConfig();
-            Document item6 = GetTable((w*)((byte*)p + 64))
+            Document item6 = GetTable((gcroot<Table>*)((byte*)p + 64))
                 .GetItem((Primitive)pk, (Primitive)sk, getItemOperationConfig5);
             
             // A missing item is reported as a fixed message, not as an empty or null string.
@@ -671,7 +671,7 @@ internal partial class Module1 {
                 val6.AddCondition("sk", QueryOperator.Between, array4);
             }
             
-            ISearch val7 = GetTable((w*)((byte*)p + 64)).Query((QueryFilter)val6);
+            ISearch val7 = GetTable((gcroot<Table>*)((byte*)p + 64)).Query((QueryFilter)val6);
             
             List<Document> val8 = new List<Document>();
             // Reads every page until the search reports IsDone, so the whole result set is held in
@@ -719,31 +719,31 @@ internal partial class Module1 {
         }
     }
     [SecuritySafeCritical]
-    internal unsafe static Amazon.DynamoDBv2.DocumentModel.Table GetTable(w* p)
+    internal unsafe static Amazon.DynamoDBv2.DocumentModel.Table GetTable(gcroot<Table>* p)
     {
         return (Table)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal unsafe static w* SetTable(w* p, Amazon.DynamoDBv2.DocumentModel.Table t)
+    internal unsafe static gcroot<Table>* SetTable(gcroot<Table>* p, Amazon.DynamoDBv2.DocumentModel.Table t)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Target = t;
         return p;
     }
     [SecuritySafeCritical]
-    internal unsafe static Amazon.DynamoDBv2.AmazonDynamoDBClient ReadDynamoDbClient(x* p)
+    internal unsafe static Amazon.DynamoDBv2.AmazonDynamoDBClient ReadDynamoDbClient(gcroot<AmazonDynamoDBClient>* p)
     {
         return (AmazonDynamoDBClient)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [SecuritySafeCritical]
-    internal unsafe static Amazon.DynamoDBv2.AmazonDynamoDBClient GetDynamoDbClient(x* p)
+    internal unsafe static Amazon.DynamoDBv2.AmazonDynamoDBClient GetDynamoDbClient(gcroot<AmazonDynamoDBClient>* p)
     {
         return (AmazonDynamoDBClient)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static x* SetDynamoDbClient(x* p, Amazon.DynamoDBv2.AmazonDynamoDBClient t)
+    internal unsafe static gcroot<AmazonDynamoDBClient>* SetDynamoDbClient(gcroot<AmazonDynamoDBClient>* p, Amazon.DynamoDBv2.AmazonDynamoDBClient t)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Target = t;
@@ -874,7 +874,7 @@ internal partial class Module1 {
         return num;
     }
     [SecuritySafeCritical]
-    internal unsafe static System.IO.StreamWriter GetStreamWriter(bk* p)
+    internal unsafe static System.IO.StreamWriter GetStreamWriter(gcroot<StreamWriter>* p)
     {
         return (StreamWriter)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
@@ -977,7 +977,7 @@ internal partial class Module1 {
     {
         try
         {
-            GetBatchWrite((bl*)p).Execute();
+            GetBatchWrite((gcroot<DocumentBatchWrite>*)p).Execute();
             return "Ok";
         }
         catch (AmazonDynamoDBException val3)
@@ -1028,7 +1028,7 @@ internal partial class Module1 {
         DynamoDbBatchWrite* p2 = (DynamoDbBatchWrite*)p;
         if (p != 0)
         {
-            FreeBatchWrite((bl*)p2);
+            FreeBatchWrite((gcroot<DocumentBatchWrite>*)p2);
             delete((void*)p, 4u);
         }
     }
@@ -1039,16 +1039,16 @@ internal partial class Module1 {
     internal unsafe static void DynamoDb_BatchWrite_AddDocument(int p, sbyte* json)
     {
         Document val = Document.FromJson(new string(json));
-        GetBatchWrite((bl*)p).AddDocumentToPut(val);
+        GetBatchWrite((gcroot<DocumentBatchWrite>*)p).AddDocumentToPut(val);
     }
     [SecuritySafeCritical]
-    internal unsafe static Amazon.DynamoDBv2.DocumentModel.DocumentBatchWrite GetBatchWrite(bl* p)
+    internal unsafe static Amazon.DynamoDBv2.DocumentModel.DocumentBatchWrite GetBatchWrite(gcroot<DocumentBatchWrite>* p)
     {
         return (DocumentBatchWrite)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal unsafe static bl* SetBatchWrite(bl* p, Amazon.DynamoDBv2.DocumentModel.DocumentBatchWrite t)
+    internal unsafe static gcroot<DocumentBatchWrite>* SetBatchWrite(gcroot<DocumentBatchWrite>* p, Amazon.DynamoDBv2.DocumentModel.DocumentBatchWrite t)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Target = t;
@@ -1056,7 +1056,7 @@ internal partial class Module1 {
     }
     [SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal unsafe static void FreeBatchWrite(bl* p)
+    internal unsafe static void FreeBatchWrite(gcroot<DocumentBatchWrite>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Free();
@@ -1068,14 +1068,14 @@ internal partial class Module1 {
     /// </summary>
     [SecuritySafeCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal unsafe static bl* AllocBatchWrite(bl* p)
+    internal unsafe static gcroot<DocumentBatchWrite>* AllocBatchWrite(gcroot<DocumentBatchWrite>* p)
     {
         *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         return p;
     }
     [SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal unsafe static void FreeStreamWriter(bk* p)
+    internal unsafe static void FreeStreamWriter(gcroot<StreamWriter>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Free();
@@ -1083,7 +1083,7 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeTable(w* p)
+    internal unsafe static void FreeTable(gcroot<Table>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Free();
@@ -1091,7 +1091,7 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeDynamoDbClient(x* p)
+    internal unsafe static void FreeDynamoDbClient(gcroot<AmazonDynamoDBClient>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Free();
@@ -1099,7 +1099,7 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeServerInfo(y* p)
+    internal unsafe static void FreeServerInfo(gcroot<ServerInfoResponse3>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Free();
@@ -1107,7 +1107,7 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static y* AllocServerInfo(y* p)
+    internal unsafe static gcroot<ServerInfoResponse3>* AllocServerInfo(gcroot<ServerInfoResponse3>* p)
     {
         *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         return p;
@@ -1144,7 +1144,7 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static ab* SetServerInstance(ab* p, object t)
+    internal unsafe static gcroot<object>* SetServerInstance(gcroot<object>* p, object t)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Target = t;
@@ -1152,7 +1152,7 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeServerInstance(ab* p)
+    internal unsafe static void FreeServerInstance(gcroot<object>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Free();
@@ -1160,19 +1160,19 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static ab* AllocServerInstance(ab* p)
+    internal unsafe static gcroot<object>* AllocServerInstance(gcroot<object>* p)
     {
         *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         return p;
     }
     [SecuritySafeCritical]
-    internal unsafe static System.Type ReadServerType(ac* p)
+    internal unsafe static System.Type ReadServerType(gcroot<Type>* p)
     {
         return (Type)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal unsafe static ac* SetServerType(ac* p, System.Type t)
+    internal unsafe static gcroot<Type>* SetServerType(gcroot<Type>* p, System.Type t)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Target = t;
@@ -1180,7 +1180,7 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeServerType(ac* p)
+    internal unsafe static void FreeServerType(gcroot<Type>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Free();
@@ -1188,14 +1188,14 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static ac* AllocServerType(ac* p)
+    internal unsafe static gcroot<Type>* AllocServerType(gcroot<Type>* p)
     {
         *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         return p;
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeCognitoUser(ad* p)
+    internal unsafe static void FreeCognitoUser(gcroot<CognitoUser>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Free();
@@ -1203,14 +1203,14 @@ internal partial class Module1 {
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static ad* AllocCognitoUser(ad* p)
+    internal unsafe static gcroot<CognitoUser>* AllocCognitoUser(gcroot<CognitoUser>* p)
     {
         *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         return p;
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeRegion(ae* p)
+    internal unsafe static void FreeRegion(gcroot<RegionEndpoint>* p)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Free();
@@ -1239,7 +1239,7 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static string GetSasToken(MrUser* p, string name, string path)
     {
-        ServerInfoResponse3 val5 = GetServerInfo((y*)((byte*)p + 56));
+        ServerInfoResponse3 val5 = GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56));
         ServerData3 val13 = null;
         List<ServerData3>.Enumerator enumerator = val5.Servers.GetEnumerator();
         try
@@ -1270,25 +1270,25 @@ internal partial class Module1 {
         string rmsas = val13.Rmsas;
         // Calls GenerateSasToken by reflection on the loaded server type with the URL plus path,
         // the literal "rmsas", and that server's Rmsas value.
-        string text3 = GetServerType((ac*)((byte*)p + 40))
+        string text3 = GetServerType((gcroot<Type>*)((byte*)p + 40))
             .GetMethod("GenerateSasToken")
-            .Invoke(GetServerInstance((ab*)((byte*)p + 44)), new object[3] { text7, text8, rmsas })
+            .Invoke(GetServerInstance((gcroot<object>*)((byte*)p + 44)), new object[3] { text7, text8, rmsas })
             .ToString();
         Console.WriteLine("Token SAS generado");
         return text3;
     }
     [SecuritySafeCritical]
-    internal unsafe static ServerInfoResponse3 GetServerInfo(y* p)
+    internal unsafe static ServerInfoResponse3 GetServerInfo(gcroot<ServerInfoResponse3>* p)
     {
         return (ServerInfoResponse3)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [SecuritySafeCritical]
-    internal unsafe static object GetServerInstance(ab* p)
+    internal unsafe static object GetServerInstance(gcroot<object>* p)
     {
         return ((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [SecuritySafeCritical]
-    internal unsafe static System.Type GetServerType(ac* p)
+    internal unsafe static System.Type GetServerType(gcroot<Type>* p)
     {
         return (Type)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
@@ -1308,13 +1308,13 @@ internal partial class Module1 {
             {
                 throw new System.Exception("El usuario no esta autentificado");
             }
-            AmazonS3Client val11 = new AmazonS3Client(GetAwsCredentials((MrUser*)p), GetRegion((ae*)((byte*)p + 4)));
+            AmazonS3Client val11 = new AmazonS3Client(GetAwsCredentials((MrUser*)p), GetRegion((gcroot<RegionEndpoint>*)((byte*)p + 4)));
             ListObjectsV2Request val12 = new ListObjectsV2Request();
             val12.BucketName = "mrapp";
-            val12.Prefix = string.Format("{0}/{1}", GetString((af*)((byte*)p + 20)), key);
+            val12.Prefix = string.Format("{0}/{1}", GetString((gcroot<string>*)((byte*)p + 20)), key);
             // The company name plus the separating slash is cut from each key. For example,
             // company "abc" gives prefixLen 4, so "abc/docs/a.txt" is reported as "docs/a.txt".
-            int prefixLen = GetString((af*)((byte*)p + 20)).Length + 1;
+            int prefixLen = GetString((gcroot<string>*)((byte*)p + 20)).Length + 1;
             ListObjectsV2Response val13 = null;
             do
             {
@@ -1351,10 +1351,10 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static string GetServerList(MrUser* p)
     {
-        if (ReadServerInfo((y*)((byte*)p + 56)) != null && GetServerInfo((y*)((byte*)p + 56)).Servers != null)
+        if (ReadServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56)) != null && GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56)).Servers != null)
         {
             var val2 = new List<Dictionary<string, string>>();
-            List<ServerData3>.Enumerator enumerator = GetServerInfo((y*)((byte*)p + 56)).Servers.GetEnumerator();
+            List<ServerData3>.Enumerator enumerator = GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56)).Servers.GetEnumerator();
             try
             {
                 if (enumerator.MoveNext())
@@ -1391,7 +1391,7 @@ internal partial class Module1 {
         {
             return "";
         }
-        return GetServerInfo((y*)((byte*)p + 56)).ServerInfo.Url;
+        return GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56)).ServerInfo.Url;
     }
     /// <summary>
     /// Both calls forward their arguments unchanged, by reflection, to the method of the same name
@@ -1399,12 +1399,12 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static string AddRoute(MrUser* p, string method, string path, string clsName, string methName, string jsd)
     {
-        return (string)GetServerType((ac*)((byte*)p + 40)).GetMethod("AddRoute")
-            .Invoke(GetServerInstance((ab*)((byte*)p + 44)), new object[5] { method, path, clsName, methName, jsd });
+        return (string)GetServerType((gcroot<Type>*)((byte*)p + 40)).GetMethod("AddRoute")
+            .Invoke(GetServerInstance((gcroot<object>*)((byte*)p + 44)), new object[5] { method, path, clsName, methName, jsd });
     }
     internal unsafe static string GetRoutesInfo(MrUser* p, int tipo)
     {
-        return (string)GetServerType((ac*)((byte*)p + 40)).GetMethod("GetRoutesInfo").Invoke(GetServerInstance((ab*)((byte*)p + 44)), new object[1] { tipo });
+        return (string)GetServerType((gcroot<Type>*)((byte*)p + 40)).GetMethod("GetRoutesInfo").Invoke(GetServerInstance((gcroot<object>*)((byte*)p + 44)), new object[1] { tipo });
     }
     /// <summary>
     /// On every failure path the reason is written to the last-error field at offset 28 and false
@@ -1415,11 +1415,11 @@ internal partial class Module1 {
     {
         if (*((byte*)p + 36) == 0)
         {
-            SetString((af*)((byte*)p + 28), "No esta autentificado");
+            SetString((gcroot<string>*)((byte*)p + 28), "No esta autentificado");
             return false;
         }
         
-        ServerInfoResponse3 val4 = GetServerInfo((y*)((byte*)p + 56));
+        ServerInfoResponse3 val4 = GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56));
         if (val4.ServerInfo != null)
         {
             string text2 = val4.ServerInfo.Url;
@@ -1427,9 +1427,9 @@ internal partial class Module1 {
             // configured as a server.
             if (text2 != "")
             {
-                return (bool)GetServerType((ac*)((byte*)p + 40))
+                return (bool)GetServerType((gcroot<Type>*)((byte*)p + 40))
                     .GetMethod("LevantaServidor3")
-                    .Invoke(GetServerInstance((ab*)((byte*)p + 44)), new object[4]
+                    .Invoke(GetServerInstance((gcroot<object>*)((byte*)p + 44)), new object[4]
                     {
                         val4.ServerInfo.Url,
                         "rmsal",
@@ -1439,17 +1439,17 @@ internal partial class Module1 {
             }
         }
         
-        SetString((af*)((byte*)p + 28), "Este equipo no esta configurado para ser un servidor");
+        SetString((gcroot<string>*)((byte*)p + 28), "Este equipo no esta configurado para ser un servidor");
         return false;
     }
     [SecuritySafeCritical]
-    internal unsafe static ServerInfoResponse3 ReadServerInfo(y* p)
+    internal unsafe static ServerInfoResponse3 ReadServerInfo(gcroot<ServerInfoResponse3>* p)
     {
         return (ServerInfoResponse3)((System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p)).Target;
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static y* SetServerInfo(y* p, ServerInfoResponse3 t)
+    internal unsafe static gcroot<ServerInfoResponse3>* SetServerInfo(gcroot<ServerInfoResponse3>* p, ServerInfoResponse3 t)
     {
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)new IntPtr(*(int*)p);
         handle.Target = t;
@@ -1791,14 +1791,14 @@ internal partial class Module1 {
     [SecuritySafeCritical]
     internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* p)
     {
-        SetString((af*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetString((gcroot<string>*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         ow();
     }
     [SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
     internal unsafe static void RegisterUnloadEvents(b.LanguageSupport* p)
     {
-        SetString((af*)p, "The C++ module failed to load during registration for the unload events.\n");
+        SetString((gcroot<string>*)p, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
     }
     [SecurityCritical]
@@ -1865,13 +1865,13 @@ internal partial class Module1 {
     [SecurityCritical]
     internal unsafe static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* p)
     {
-        AllocString((af*)p);
+        AllocString((gcroot<string>*)p);
         return p;
     }
     [SecurityCritical]
     internal unsafe static void DestroyLanguageSupport(b.LanguageSupport* p)
     {
-        FreeString((af*)p);
+        FreeString((gcroot<string>*)p);
     }
     [System.Diagnostics.DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -1884,7 +1884,7 @@ internal partial class Module1 {
         System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetString((af*)p, "The C++ module failed to load.\n");
+            SetString((gcroot<string>*)p, "The C++ module failed to load.\n");
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -1907,7 +1907,7 @@ internal partial class Module1 {
             }
             // The message thrown is whatever stage text was stored last, with the original
             // exception attached as the inner exception.
-            ThrowModuleLoadException(GetString((af*)p), ex2);
+            ThrowModuleLoadException(GetString((gcroot<string>*)p), ex2);
         }
         catch
         {
@@ -1915,12 +1915,12 @@ internal partial class Module1 {
             {
                 Cleanup(p, null);
             }
-            ThrowModuleLoadException(GetString((af*)p), null);
+            ThrowModuleLoadException(GetString((gcroot<string>*)p), null);
         }
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static af* AllocString(af* p)
+    internal unsafe static gcroot<string>* AllocString(gcroot<string>* p)
     {
         *(int*)p = (int)(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         return p;

@@ -3,18 +3,9 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 // Native object fields that hold one managed object each, as a GCHandle stored in a 4-byte int.
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct af { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct ae { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct ad { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct ac { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct ab { }
+[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct gcroot<T> { }
 [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct aa { }
 [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct z { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct y { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct x { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct w { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct bk { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct bl { }
 
 [StructLayout(LayoutKind.Sequential, Size = 72)] internal struct MrUser { }
 [StructLayout(LayoutKind.Sequential, Size = 1)] internal struct PCIdentifier { }
