@@ -12,15 +12,15 @@ using Newtonsoft.Json;
 
 internal partial class Module1 {
     // Process exit list: encoded begin and end, and its size in 4-byte slots.
-    internal static unsafe void** gf;
-    internal static unsafe void** gj;
-    internal static uint gg;
+    internal static unsafe void** __onexitbegin_m;
+    internal static unsafe void** __onexitend_m;
+    internal static uint __exit_list_size_m;
     // Per-domain and per-process start-up done, native runtime started, loaded references, module ready.
-    internal static bool gq;
-    internal static bool gx;
-    internal static bool gu;
-    internal static int gr;
-    internal static bool go;
+    internal static bool appDomainInitialized;
+    internal static bool processInitialized;
+    internal static bool nativeInitialized;
+    internal static int moduleRefCount;
+    internal static bool moduleInitialized;
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
     private static unsafe readonly CurlWriteFunction writeFunction = WriteCallback;
@@ -51,7 +51,7 @@ internal partial class Module1 {
         ResetPerProcessProgress();
         ResetVtablesProgress();
         ResetNativeProgress();
-        b.LanguageSupport languageSupport;
+        CrtImplementationDetails.LanguageSupport languageSupport;
         ConstructLanguageSupport(&languageSupport);
         try
         {
@@ -65,19 +65,19 @@ internal partial class Module1 {
     /// <summary>
     /// The start-up stages, each storing its failure message before it runs.
     /// </summary>
-    internal unsafe static void pl(b.LanguageSupport* p)
+    internal unsafe static void RunStartupStages(CrtImplementationDetails.LanguageSupport* p)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         SetString((gcroot<string>*)p, "The C++ module failed to load during vtable initialization.\n");
-        vtablesProgress = b.Progress.Started;
-        vtablesProgress = b.Progress.Finished;
+        vtablesProgress = CrtImplementationDetails.Progress.Started;
+        vtablesProgress = CrtImplementationDetails.Progress.Finished;
         if (isDefaultDomain)
         {
             InitializeDefaultDomain(p);
         }
         SetString((gcroot<string>*)p, "The C++ module failed to load during native initialization.\n");
-        nativeProgress = b.Progress.Started;
-        if (ot() && !gx)
+        nativeProgress = CrtImplementationDetails.Progress.Started;
+        if (CanInitializeProcess() && !processInitialized)
         {
             if (__scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_initializing)
             {
@@ -85,53 +85,53 @@ internal partial class Module1 {
             }
             // The module has no native initializers of its own; the native runtime counts as started.
             __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_initializing;
-            gu = true;
+            nativeInitialized = true;
             __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_initialized;
         }
-        nativeProgress = b.Progress.Finished;
+        nativeProgress = CrtImplementationDetails.Progress.Finished;
         SetString((gcroot<string>*)p, "The C++ module failed to load during process initialization.\n");
-        perProcessProgress = b.Progress.Started;
-        if (ot() && !gx)
+        perProcessProgress = CrtImplementationDetails.Progress.Started;
+        if (CanInitializeProcess() && !processInitialized)
         {
-            gx = _initatexit_m() != 0;
+            processInitialized = _initatexit_m() != 0;
         }
-        perProcessProgress = b.Progress.Finished;
+        perProcessProgress = CrtImplementationDetails.Progress.Finished;
         SetString((gcroot<string>*)p, "The C++ module failed to load during appdomain initialization.\n");
-        perAppDomainProgress = b.Progress.Started;
-        if (os() && !gq)
+        perAppDomainProgress = CrtImplementationDetails.Progress.Started;
+        if (CanInitializeAppDomain() && !appDomainInitialized)
         {
-            gq = _initatexit_app_domain() != 0;
+            appDomainInitialized = _initatexit_app_domain() != 0;
         }
-        perAppDomainProgress = b.Progress.Finished;
+        perAppDomainProgress = CrtImplementationDetails.Progress.Finished;
         RegisterUnloadEvents(p);
         uninitializeRegistered = 1;
-        go = true;
+        moduleInitialized = true;
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool os()
+    internal static bool CanInitializeAppDomain()
     {
         // Per-domain start-up is possible while the domain is not being unloaded.
         return !AppDomain.CurrentDomain.IsFinalizingForUnload();
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ot()
+    internal static bool CanInitializeProcess()
     {
         // Native and per-process start-up happen in the default domain.
         return AppDomain.CurrentDomain.IsDefaultAppDomain();
     }
-    internal unsafe static void ow()
+    internal unsafe static void CallDefaultDomainNoop()
     {
         // Under Mono the current domain is the default one, so the call runs here.
         DefaultDomainNoop(null);
     }
-    internal unsafe static void po()
+    internal unsafe static void UninitializeDefaultDomain()
     {
         DomainExitCallback(null);
     }
     internal unsafe static void _exit_callback()
     {
-        RunExitList(gf, gj);
-        gj = gf;
+        RunExitList(__onexitbegin_m, __onexitend_m);
+        __onexitend_m = __onexitbegin_m;
     }
     internal unsafe static void _app_exit_callback()
     {
@@ -151,18 +151,18 @@ internal partial class Module1 {
         }
     }
     [SecurityCritical]
-    internal unsafe static void nw(object value)
+    internal unsafe static void AllocLockHandle(object value)
     {
         lockHandle = System.Runtime.InteropServices.GCHandle.ToIntPtr(System.Runtime.InteropServices.GCHandle.Alloc(value)).ToPointer();
     }
     [SecurityCritical]
-    internal static object nx()
+    internal static object GetLockObject()
     {
         System.ValueType handle = GetLockGCHandle();
         return (handle != null) ? ((System.Runtime.InteropServices.GCHandle)handle).Target : null;
     }
     [SecurityCritical]
-    internal unsafe static void ny()
+    internal unsafe static void FreeLockHandle()
     {
         ((System.Runtime.InteropServices.GCHandle)GetLockGCHandle()).Free();
         lockHandle = null;

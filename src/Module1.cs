@@ -30,19 +30,19 @@ internal partial class Module1 {
     [FixedAddressValueType]
     internal static unsafe void** __onexitbegin_app_domain;
     [FixedAddressValueType]
-    internal static b.Progress vtablesProgress;
+    internal static CrtImplementationDetails.Progress vtablesProgress;
     [FixedAddressValueType]
     internal static int uninitializeDone;
     [FixedAddressValueType]
-    internal static b.Progress nativeProgress;
+    internal static CrtImplementationDetails.Progress nativeProgress;
     [FixedAddressValueType]
     internal static int uninitializeRegistered;
     [FixedAddressValueType]
-    internal static b.Progress perProcessProgress;
+    internal static CrtImplementationDetails.Progress perProcessProgress;
     [FixedAddressValueType]
     internal static bool isDefaultDomain;
     [FixedAddressValueType]
-    internal static b.Progress perAppDomainProgress;
+    internal static CrtImplementationDetails.Progress perAppDomainProgress;
     [System.Runtime.InteropServices.DllImport("KERNEL32.dll", CallingConvention=CallingConvention.StdCall, SetLastError=false)]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SuppressUnmanagedCodeSecurity]
@@ -413,7 +413,7 @@ internal partial class Module1 {
     }
     internal unsafe static sbyte* AllocateChars(std.allocator* p, uint _Count)
     {
-        // A zero count yields null without allocating. Counts of 4096 bytes or more go through the
+        // A zero count yields null without allocating. Counts of 4096 bytes or more moduleInitialized through the
         // aligned path, and smaller counts use plain @new. The two kinds must therefore be
         // released by matching routines.
         return (sbyte*)(_Count == 0U ? null : _Count >= 4096U ? AllocateAligned(_Count) : @new(_Count));
@@ -1492,14 +1492,14 @@ internal partial class Module1 {
     internal unsafe static void SetLock(object value)
     {
         lockHandle = null;
-        nw(value);
+        AllocLockHandle(value);
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockInitialized()
     {
-        return (nx() != null) ? true : false;
+        return (GetLockObject() != null) ? true : false;
     }
     /// <summary>
     /// The first reference creates the lock object and resets the count, and each later caller only
@@ -1526,20 +1526,20 @@ internal partial class Module1 {
         lockRefCount--;
         if (lockRefCount == 0)
         {
-            ny();
+            FreeLockHandle();
         }
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
     internal static void EnterLock()
     {
-        Monitor.Enter(nx());
+        Monitor.Enter(GetLockObject());
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]
     internal static void ExitLock()
     {
-        Monitor.Exit(nx());
+        Monitor.Exit(GetLockObject());
     }
     /// <summary>
     /// Entry is skipped when no lock exists, so callers must check the result before assuming they
@@ -1678,9 +1678,9 @@ internal partial class Module1 {
         if (flag)
         {
             System.IntPtr val = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            gf = (void**)EncodePointer(val.ToPointer());
-            gj = gf;
-            gg = 32u;
+            __onexitbegin_m = (void**)EncodePointer(val.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size_m = 32u;
             result = 1;
         }
         
@@ -1703,19 +1703,19 @@ internal partial class Module1 {
     }
     internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nestedException)
     {
-        throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
     internal static void ThrowModuleLoadException(string errorMessage)
     {
-        throw new b.ModuleLoadException(errorMessage);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
     }
     internal static void ThrowModuleLoadException(string errorMessage, System.Exception innerException)
     {
-        throw new b.ModuleLoadException(errorMessage, innerException);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
     }
     internal static void RegisterModuleUninitializer(System.EventHandler handler)
     {
-        b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+        CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
     [SecuritySafeCritical]
     internal unsafe static System.Guid ToGuid(_GUID* guid)
@@ -1753,12 +1753,12 @@ internal partial class Module1 {
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return ((os() && !gq) || (ot() && !gx && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_not_initialized)) ? true : false;
+        return ((CanInitializeAppDomain() && !appDomainInitialized) || (CanInitializeProcess() && !processInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_not_initialized)) ? true : false;
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
     {
-        return go;
+        return moduleInitialized;
     }
     internal static void ResetUninitializeRegistered()
     {
@@ -1774,29 +1774,29 @@ internal partial class Module1 {
     }
     internal static void ResetPerAppDomainProgress()
     {
-        perAppDomainProgress = b.Progress.NotStarted;
+        perAppDomainProgress = CrtImplementationDetails.Progress.NotStarted;
     }
     internal static void ResetPerProcessProgress()
     {
-        perProcessProgress = b.Progress.NotStarted;
+        perProcessProgress = CrtImplementationDetails.Progress.NotStarted;
     }
     internal static void ResetVtablesProgress()
     {
-        vtablesProgress = b.Progress.NotStarted;
+        vtablesProgress = CrtImplementationDetails.Progress.NotStarted;
     }
     internal static void ResetNativeProgress()
     {
-        nativeProgress = b.Progress.NotStarted;
+        nativeProgress = CrtImplementationDetails.Progress.NotStarted;
     }
     [SecuritySafeCritical]
-    internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* p)
+    internal unsafe static void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* p)
     {
         SetString((gcroot<string>*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        ow();
+        CallDefaultDomainNoop();
     }
     [SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal unsafe static void RegisterUnloadEvents(b.LanguageSupport* p)
+    internal unsafe static void RegisterUnloadEvents(CrtImplementationDetails.LanguageSupport* p)
     {
         SetString((gcroot<string>*)p, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
@@ -1812,14 +1812,14 @@ internal partial class Module1 {
         // Native runtime cleanup runs only when the flag shows it was started. The startup state
         // is then reset so a later load can initialize again.
         _exit_callback();
-        gq = false;
-        if (gu)
+        appDomainInitialized = false;
+        if (nativeInitialized)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_not_initialized;
-            gu = false;
+            nativeInitialized = false;
         }
-        gx = false;
+        processInitialized = false;
         return 0;
     }
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -1831,26 +1831,26 @@ internal partial class Module1 {
         // events fire. The final shared teardown runs only when this was the last reference.
         if (uninitializeRegistered != 0 && Interlocked.Exchange(ref uninitializeDone, 1) == 0)
         {
-            bool num = Interlocked.Decrement(ref gr) == 0;
+            bool num = Interlocked.Decrement(ref moduleRefCount) == 0;
             RunAppExitCallbacks();
             if (num)
             {
-                po();
+                UninitializeDefaultDomain();
             }
         }
     }
     [System.Diagnostics.DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
-    internal unsafe static void Cleanup(b.LanguageSupport* p, System.Exception innerException)
+    internal unsafe static void Cleanup(CrtImplementationDetails.LanguageSupport* p, System.Exception innerException)
     {
         try
         {
-            bool num = Interlocked.Decrement(ref gr) == 0;
+            bool num = Interlocked.Decrement(ref moduleRefCount) == 0;
             RunAppExitCallbacks();
             if (num)
             {
-                po();
+                UninitializeDefaultDomain();
             }
         }
         catch (System.Exception ex)
@@ -1863,20 +1863,20 @@ internal partial class Module1 {
         }
     }
     [SecurityCritical]
-    internal unsafe static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* p)
+    internal unsafe static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* p)
     {
         AllocString((gcroot<string>*)p);
         return p;
     }
     [SecurityCritical]
-    internal unsafe static void DestroyLanguageSupport(b.LanguageSupport* p)
+    internal unsafe static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* p)
     {
         FreeString((gcroot<string>*)p);
     }
     [System.Diagnostics.DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
-    internal unsafe static void InitializeLanguageSupport(b.LanguageSupport* p)
+    internal unsafe static void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* p)
     {
         // The counter increment sits in a finally of a constrained region so it cannot be
         // interrupted halfway. The flag then tells the catch blocks whether Cleanup must undo it.
@@ -1891,12 +1891,12 @@ internal partial class Module1 {
             }
             finally
             {
-                Interlocked.Increment(ref gr);
+                Interlocked.Increment(ref moduleRefCount);
                 flag = true;
             }
             // The stored message is updated by each stage before it runs, so a failure reports the
             // stage that was in progress.
-            pl(p);
+            RunStartupStages(p);
         }
         catch (System.Exception ex)
         {
@@ -1928,7 +1928,7 @@ internal partial class Module1 {
     [System.Diagnostics.DebuggerStepThrough]
     internal static System.ModuleHandle GetThisModuleHandle()
     {
-        return typeof(b.ThisModule).Module.ModuleHandle;
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
     [System.Diagnostics.DebuggerStepThrough]
     [SecurityCritical]

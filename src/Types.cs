@@ -99,7 +99,7 @@ namespace msclr.interop.details
     [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct char_buffer { }
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     internal enum Progress
     {

@@ -123,22 +123,22 @@ public unsafe class NativeTests
     {
         Assert.True(Module1.GetInitializedFlag());
         Assert.False(Module1.NeedsInitialization());
-        Assert.Equal(b.Progress.Finished, Module1.perAppDomainProgress);
-        Module1.gx = false;
+        Assert.Equal(CrtImplementationDetails.Progress.Finished, Module1.perAppDomainProgress);
+        Module1.processInitialized = false;
         Module1.__scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_initializing;
-        var error = Assert.Throws<b.ModuleLoadException>(() => Module1.StartModule());
+        var error = Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.StartModule());
         Assert.Equal("The C++ module failed to load during native initialization.\n", error.Message);
         Assert.IsType<InvalidOperationException>(error.InnerException);
         Module1.__scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_initialized;
-        Module1.gx = true;
+        Module1.processInitialized = true;
     }
 
     [Fact]
     public void UnloadRunsTheExitListsNewestFirstAndAllowsARestart()
     {
         calls.Clear();
-        fixed (uint* size = &Module1.gg)
-        fixed (void*** begin = &Module1.gf, end = &Module1.gj)
+        fixed (uint* size = &Module1.__exit_list_size_m)
+        fixed (void*** begin = &Module1.__onexitbegin_m, end = &Module1.__onexitend_m)
         {
             Assert.Equal(0, Module1._atexit_helper(&First, size, end, begin));
         }
@@ -191,7 +191,7 @@ public unsafe class NativeTests
         Assert.True(Module1.InitLock());
         Assert.Equal(references + 1, Module1.lockRefCount);
         Assert.True(Module1.TryEnterLock());
-        Assert.True(System.Threading.Monitor.IsEntered(Module1.nx()));
+        Assert.True(System.Threading.Monitor.IsEntered(Module1.GetLockObject()));
         Assert.True(Module1.TryExitLock());
         Module1.lockRefCount = 1;
         Module1.TermLock();
