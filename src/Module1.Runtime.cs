@@ -170,7 +170,7 @@ internal partial class Module1 {
     /// <summary>
     /// The batch constructor: a batch write on table "mrapp" through the default AWS client.
     /// </summary>
-    internal unsafe static DynamoDbBatchWrite* lq(DynamoDbBatchWrite* p)
+    internal unsafe static DynamoDbBatchWrite* ConstructDynamoDbBatchWrite(DynamoDbBatchWrite* p)
     {
         AllocBatchWrite((gcroot<DocumentBatchWrite>*)p);
         SetBatchWrite((gcroot<DocumentBatchWrite>*)p, (DocumentBatchWrite)((Table)Table.LoadTable(new AmazonDynamoDBClient(), "mrapp")).CreateBatchWrite());

@@ -463,15 +463,15 @@ internal partial class Module1 {
         }
         else if (data == "DispId")
         {
-            return GetDeviceId((MrUser*)p);
+            return GetDeviceId(p);
         }
         else if (data == "ServerUrl")
         {
-            return GetServerUrl((MrUser*)p);
+            return GetServerUrl(p);
         }
         else if (data == "ServerList")
         {
-            return GetServerList((MrUser*)p);
+            return GetServerList(p);
         }
         else if (data == "IsLoginOk")
         {
@@ -498,7 +498,7 @@ internal partial class Module1 {
     {
         if (GetDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60)) == null)
         {
-            SetDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60), new AmazonDynamoDBClient(GetAwsCredentials((MrUser*)p), GetRegion((gcroot<RegionEndpoint>*)((byte*)p + 4))));
+            SetDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60), new AmazonDynamoDBClient(GetAwsCredentials(p), GetRegion((gcroot<RegionEndpoint>*)((byte*)p + 4))));
             SetTable((gcroot<Table>*)((byte*)p + 64), (Table)Table.LoadTable(GetDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60)), "mrapp"));
             SetTable((gcroot<Table>*)((byte*)p + 68), (Table)Table.LoadTable(GetDynamoDbClient((gcroot<AmazonDynamoDBClient>*)((byte*)p + 60)), "mrcat"));
         }
@@ -511,15 +511,15 @@ internal partial class Module1 {
     {
         try
         {
-            EnsureDynamoDb((MrUser*)p);
-            Document item4 = Document.FromJson(jSon);
-            PutItemOperationConfig putItemOperationConfig8 = new PutItemOperationConfig();
-            Expression val12 = new Expression();
-            val12.ExpressionStatement = "attribute_not_exists(#ID)";
-            val12.ExpressionAttributeNames = new Dictionary<string, string>();
-            val12.ExpressionAttributeNames.Add("#ID", "pk");
-            putItemOperationConfig8.ConditionalExpression = val12;
-            Document val13 = GetTable((gcroot<Table>*)((byte*)p + 64)).PutItem(item4, putItemOperationConfig8);
+            EnsureDynamoDb(p);
+            Document item = Document.FromJson(jSon);
+            PutItemOperationConfig config = new PutItemOperationConfig();
+            Expression condition = new Expression();
+            condition.ExpressionStatement = "attribute_not_exists(#ID)";
+            condition.ExpressionAttributeNames = new Dictionary<string, string>();
+            condition.ExpressionAttributeNames.Add("#ID", "pk");
+            config.ConditionalExpression = condition;
+            GetTable((gcroot<Table>*)((byte*)p + 64)).PutItem(item, config);
             return "Ok";
         }
         catch (ConditionalCheckFailedException)
@@ -528,9 +528,9 @@ internal partial class Module1 {
             // Spanish message instead of the exception text.
             return "El elemento ya existe y no puede ser sobrescrito.";
         }
-        catch (System.Exception ex15)
+        catch (System.Exception ex)
         {
-            return ex15.Message;
+            return ex.Message;
         }
     }
     /// <summary>
@@ -540,35 +540,35 @@ internal partial class Module1 {
     {
         try
         {
-            EnsureDynamoDb((MrUser*)p);
-            Document item4 = Document.FromJson(jSon);
-            PutItemOperationConfig putItemOperationConfig8 = new PutItemOperationConfig();
-            Document val9 = GetTable((gcroot<Table>*)((byte*)p + 64)).PutItem(item4, putItemOperationConfig8);
+            EnsureDynamoDb(p);
+            Document item = Document.FromJson(jSon);
+            PutItemOperationConfig config = new PutItemOperationConfig();
+            GetTable((gcroot<Table>*)((byte*)p + 64)).PutItem(item, config);
             return "Ok";
         }
-        catch (System.Exception ex11)
+        catch (System.Exception ex)
         {
-            return ex11.Message;
+            return ex.Message;
         }
     }
     internal unsafe static string UpdateItem(MrUser* p, string jSon)
     {
         try
         {
-            EnsureDynamoDb((MrUser*)p);
-            Document item4 = Document.FromJson(jSon);
-            UpdateItemOperationConfig updateItemOperationConfig8 = new UpdateItemOperationConfig();
-            Document val9 = GetTable((gcroot<Table>*)((byte*)p + 64)).UpdateItem(item4, updateItemOperationConfig8);
+            EnsureDynamoDb(p);
+            Document item = Document.FromJson(jSon);
+            UpdateItemOperationConfig config = new UpdateItemOperationConfig();
+            GetTable((gcroot<Table>*)((byte*)p + 64)).UpdateItem(item, config);
             return "Ok";
         }
-        catch (ResourceNotFoundException val11)
+        catch (ResourceNotFoundException ex)
         {
             // The exception message is appended directly after the fixed text, with no separator.
-            return "El elemento a modificar no existe" + ((System.Exception)val11).Message;
+            return "El elemento a modificar no existe" + ex.Message;
         }
-        catch (System.Exception ex14)
+        catch (System.Exception ex)
         {
-            return ex14.Message;
+            return ex.Message;
         }
     }
     /// <summary>
@@ -578,19 +578,19 @@ internal partial class Module1 {
     {
         try
         {
-            EnsureDynamoDb((MrUser*)p);
-            Document item4 = Document.FromJson(jSon);
-            UpdateItemOperationConfig updateItemOperationConfig8 = new UpdateItemOperationConfig();
-            Document val9 = GetTable((gcroot<Table>*)((byte*)p + 68)).UpdateItem(item4, updateItemOperationConfig8);
+            EnsureDynamoDb(p);
+            Document item = Document.FromJson(jSon);
+            UpdateItemOperationConfig config = new UpdateItemOperationConfig();
+            GetTable((gcroot<Table>*)((byte*)p + 68)).UpdateItem(item, config);
             return "Ok";
         }
-        catch (ResourceNotFoundException val11)
+        catch (ResourceNotFoundException ex)
         {
-            return "El elemento a modificar no existe" + ((System.Exception)val11).Message;
+            return "El elemento a modificar no existe" + ex.Message;
         }
-        catch (System.Exception ex14)
+        catch (System.Exception ex)
         {
-            return ex14.Message;
+            return ex.Message;
         }
     }
     /// <summary>
@@ -601,36 +601,36 @@ internal partial class Module1 {
     {
         try
         {
-            EnsureDynamoDb((MrUser*)p);
-            DeleteItemOperationConfig deleteItemOperationConfig5 = new DeleteItemOperationConfig();
+            EnsureDynamoDb(p);
+            DeleteItemOperationConfig config = new DeleteItemOperationConfig();
             GetTable((gcroot<Table>*)((byte*)p + 64))
-                .DeleteItem((Primitive)pk, (Primitive)sk, deleteItemOperationConfig5);
+                .DeleteItem((Primitive)pk, (Primitive)sk, config);
             return "Ok";
         }
-        catch (System.Exception ex13)
+        catch (System.Exception ex)
         {
-            return ex13.Message;
+            return ex.Message;
         }
     }
     internal unsafe static string GetItem(MrUser* p, string pk, string sk)
     {
         try
         {
-            EnsureDynamoDb((MrUser*)p);
-            GetItemOperationConfig getItemOperationConfig5 = new GetItemOperationConfig();
-            Document item6 = GetTable((gcroot<Table>*)((byte*)p + 64))
-                .GetItem((Primitive)pk, (Primitive)sk, getItemOperationConfig5);
+            EnsureDynamoDb(p);
+            GetItemOperationConfig config = new GetItemOperationConfig();
+            Document item = GetTable((gcroot<Table>*)((byte*)p + 64))
+                .GetItem((Primitive)pk, (Primitive)sk, config);
             
             // A missing item is reported as a fixed message, not as an empty or null string.
-            if (item6 == null)
+            if (item == null)
             {
                 return "Elemento no encontrado";
             }
-            return item6.ToJsonPretty();
+            return item.ToJsonPretty();
         }
-        catch (System.Exception ex23)
+        catch (System.Exception ex)
         {
-            return ex23.Message;
+            return ex.Message;
         }
     }
     /// <summary>
@@ -642,65 +642,59 @@ internal partial class Module1 {
     {
         try
         {
-            EnsureDynamoDb((MrUser*)p);
-            QueryFilter val6 = new QueryFilter();
-            DynamoDBEntry[] array12 = new DynamoDBEntry[1];
-            array12[0] = (Primitive)pk;
+            EnsureDynamoDb(p);
+            QueryFilter filter = new QueryFilter();
+            DynamoDBEntry[] pkValues = new DynamoDBEntry[1];
+            pkValues[0] = (Primitive)pk;
             
-            DynamoDBEntry[] array = (DynamoDBEntry[])array12;
             // The partition key "pk" is always matched with Equal, so a query never spans more
             // than one partition.
-            val6.AddCondition("pk", QueryOperator.Equal, array);
+            filter.AddCondition("pk", QueryOperator.Equal, pkValues);
             
-            QueryOperator val14 = (QueryOperator)operation;
             if (operation != 6)
             {
-                DynamoDBEntry[] array15 = new DynamoDBEntry[1];
-                array15[0] = (Primitive)sk1;
+                DynamoDBEntry[] skValues = new DynamoDBEntry[1];
+                skValues[0] = (Primitive)sk1;
                 
-                DynamoDBEntry[] array3 = (DynamoDBEntry[])array15;
-                val6.AddCondition("sk", val14, array3);
+                filter.AddCondition("sk", (QueryOperator)operation, skValues);
             }
             else
             {
-                DynamoDBEntry[] array15 = new DynamoDBEntry[2];
-                array15[0] = (Primitive)sk1;
-                array15[1] = (Primitive)sk2;
+                DynamoDBEntry[] skValues = new DynamoDBEntry[2];
+                skValues[0] = (Primitive)sk1;
+                skValues[1] = (Primitive)sk2;
                 
-                DynamoDBEntry[] array4 = (DynamoDBEntry[])array15;
-                val6.AddCondition("sk", QueryOperator.Between, array4);
+                filter.AddCondition("sk", QueryOperator.Between, skValues);
             }
             
-            ISearch val7 = GetTable((gcroot<Table>*)((byte*)p + 64)).Query((QueryFilter)val6);
+            ISearch search = GetTable((gcroot<Table>*)((byte*)p + 64)).Query(filter);
             
-            List<Document> val8 = new List<Document>();
+            List<Document> documents = new List<Document>();
             // Reads every page until the search reports IsDone, so the whole result set is held in
             // memory before any output is written.
-            while (!val7.IsDone)
+            while (!search.IsDone)
             {
-                List<Document> val9 = val7.GetNextSet();
-                val8.AddRange((IEnumerable<Document>)val9);
+                documents.AddRange(search.GetNextSet());
             }
             
             // Builds a JSON array text, with a comma before every item except the first. An empty
             // result still yields a valid array: "[", a newline, "]" and a newline.
-            StringWriter val10 = new StringWriter();
-            val10.WriteLine("[");
-            int num12 = 0;
-            List<Document>.Enumerator enumerator = val8.GetEnumerator();
+            StringWriter writer = new StringWriter();
+            writer.WriteLine("[");
+            int count = 0;
+            List<Document>.Enumerator enumerator = documents.GetEnumerator();
             try
             {
                 while (enumerator.MoveNext())
                 {
-                    Document val13 = enumerator.Current;
-                    if (num12 > 0)
+                    Document document = enumerator.Current;
+                    if (count > 0)
                     {
-                        val10.Write(",");
+                        writer.Write(",");
                     }
                     
-                    val10.WriteLine(val13.ToJsonPretty());
-                    int num15 = num12 + 1;
-                    num12 = num15;
+                    writer.WriteLine(document.ToJsonPretty());
+                    count++;
                 }
             }
             finally
@@ -708,14 +702,14 @@ internal partial class Module1 {
                 enumerator.Dispose();
             }
             
-            val10.WriteLine("]");
-            return val10.ToString();
+            writer.WriteLine("]");
+            return writer.ToString();
         }
-        catch (System.Exception ex30)
+        catch (System.Exception ex)
         {
             // Any failure, including a bad operator value, comes back as the exception message
             // instead of JSON. Callers must tell the two apart themselves.
-            return ex30.Message;
+            return ex.Message;
         }
     }
     [SecuritySafeCritical]
@@ -755,9 +749,9 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static uint WriteCallback(void* contents, uint size, uint nmemb, void* userp)
     {
-        uint num = size * nmemb;
-        AppendString((std.basic_string*)userp, (sbyte*)contents, num);
-        return num;
+        uint bytes = size * nmemb;
+        AppendString((std.basic_string*)userp, (sbyte*)contents, bytes);
+        return bytes;
     }
     /// <summary>
     /// Only text and header traffic is copied to the buffer; data payloads are skipped. Returning 0
@@ -823,8 +817,8 @@ internal partial class Module1 {
             return p;
         }
         
-        ClearString((std.basic_string*)p);
-        CopyString((std.basic_string*)p, (std.basic_string*)_Right);
+        ClearString(p);
+        CopyString(p, _Right);
         return p;
     }
     /// <summary>
@@ -844,34 +838,28 @@ internal partial class Module1 {
     /// </summary>
     internal static int TranslateOpenMode(int _Mode)
     {
-        int num = 0;
-        int num4;
-        if ((_Mode & 1) != 0)
+        int state = 0;
+        if ((_Mode & 1) == 0)
         {
-            num4 = num;
-        }
-        else
-        {
-            num4 = 4;
+            state = 4;
         }
         
-        num = num4;
         if ((_Mode & 2) == 0)
         {
-            num |= 2;
+            state |= 2;
         }
         
         if ((_Mode & 8) != 0)
         {
-            num |= 8;
+            state |= 8;
         }
         
         if ((_Mode & 4) != 0)
         {
-            num |= 16;
+            state |= 16;
         }
         
-        return num;
+        return state;
     }
     [SecuritySafeCritical]
     internal unsafe static System.IO.StreamWriter GetStreamWriter(gcroot<StreamWriter>* p)
@@ -885,12 +873,10 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static string GetMachineId(PCIdentifier* p)
     {
-        string input = GetProcessorId((PCIdentifier*)p);
-        string text48 = GetBaseBoardId((PCIdentifier*)p);
-        string text47 = GetOsId((PCIdentifier*)p);
-        string text45 = "|";
-        string text51 = input + text45 + text48 + text45 + text47;
-        return Sha1Hex((PCIdentifier*)p, text51);
+        string processorId = GetProcessorId(p);
+        string baseBoardId = GetBaseBoardId(p);
+        string osId = GetOsId(p);
+        return Sha1Hex(p, processorId + "|" + baseBoardId + "|" + osId);
     }
     /// <summary>
     /// Only the first processor row is used. On machines with several processors, the first one
@@ -904,13 +890,13 @@ internal partial class Module1 {
         {
             if (enumerator.MoveNext())
             {
-                ManagementObject val6 = (ManagementObject)(object)enumerator.Current;
-                result = ((object)val6["ProcessorId"]).ToString();
+                ManagementObject processor = (ManagementObject)enumerator.Current;
+                result = processor["ProcessorId"].ToString();
             }
         }
         finally
         {
-            ((System.IDisposable)enumerator)?.Dispose();
+            enumerator.Dispose();
         }
         return result;
     }
@@ -922,15 +908,15 @@ internal partial class Module1 {
         {
             if (enumerator.MoveNext())
             {
-                ManagementObject val5 = (ManagementObject)(object)enumerator.Current;
+                ManagementObject baseBoard = (ManagementObject)enumerator.Current;
                 // Manufacturer, Product and SerialNumber are joined with no separator. A null
                 // property throws from ToString and is not caught here.
-                result = ((object)val5["Manufacturer"]).ToString() + ((object)val5["Product"]).ToString() + ((object)val5["SerialNumber"]).ToString();
+                result = baseBoard["Manufacturer"].ToString() + baseBoard["Product"].ToString() + baseBoard["SerialNumber"].ToString();
             }
         }
         finally
         {
-            ((System.IDisposable)enumerator)?.Dispose();
+            enumerator.Dispose();
         }
         return result;
     }
@@ -942,15 +928,15 @@ internal partial class Module1 {
         {
             if (enumerator.MoveNext())
             {
-                ManagementObject val5 = (ManagementObject)(object)enumerator.Current;
+                ManagementObject os = (ManagementObject)enumerator.Current;
                 // Caption and SerialNumber are joined with no separator; only the first OS row is
                 // read.
-                result = ((object)val5["Caption"]).ToString() + ((object)val5["SerialNumber"]).ToString();
+                result = os["Caption"].ToString() + os["SerialNumber"].ToString();
             }
         }
         finally
         {
-            ((System.IDisposable)enumerator)?.Dispose();
+            enumerator.Dispose();
         }
         return result;
     }
@@ -960,14 +946,14 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static string Sha1Hex(PCIdentifier* p, string input)
     {
-        byte[] array14 = new SHA1Managed().ComputeHash(Encoding.UTF8.GetBytes(input));
-        StringBuilder val15 = new StringBuilder();
-        for (int num16 = 0; num16 < array14.Length; num16++)
+        byte[] hash = new SHA1Managed().ComputeHash(Encoding.UTF8.GetBytes(input));
+        StringBuilder builder = new StringBuilder();
+        for (int i = 0; i < hash.Length; i++)
         {
-            val15.Append(array14[num16].ToString("x2"));
+            builder.Append(hash[i].ToString("x2"));
         }
         
-        return val15.ToString();
+        return builder.ToString();
     }
     /// <summary>
     /// Runs every queued put. Any failure comes back as the exception message, and success returns
@@ -980,13 +966,13 @@ internal partial class Module1 {
             GetBatchWrite((gcroot<DocumentBatchWrite>*)p).Execute();
             return "Ok";
         }
-        catch (AmazonDynamoDBException val3)
+        catch (AmazonDynamoDBException ex)
         {
-            return ((System.Exception)(object)val3).Message;
+            return ex.Message;
         }
-        catch (System.Exception ex5)
+        catch (System.Exception ex)
         {
-            return ex5.Message;
+            return ex.Message;
         }
     }
     /// <summary>
@@ -997,16 +983,16 @@ internal partial class Module1 {
     {
         DynamoDbBatchWrite* ptr = (DynamoDbBatchWrite*)@new(4);
         bool constructed = false;
-        DynamoDbBatchWrite* rv;
+        DynamoDbBatchWrite* result;
         try
         {
             if (ptr != null)
             {
-                rv = lq((DynamoDbBatchWrite*)ptr);
+                result = ConstructDynamoDbBatchWrite(ptr);
             }
             else
             {
-                rv = null;
+                result = null;
             }
             constructed = true;
         }
@@ -1017,7 +1003,7 @@ internal partial class Module1 {
                 delete((void*)ptr, 4u);
             }
         }
-        return (int)rv;
+        return (int)result;
     }
     /// <summary>
     /// A zero handle is ignored. Otherwise the GCHandle is freed before the 4-byte block is
@@ -1025,10 +1011,9 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static void DynamoDb_BatchWrite_Free(int p)
     {
-        DynamoDbBatchWrite* p2 = (DynamoDbBatchWrite*)p;
         if (p != 0)
         {
-            FreeBatchWrite((gcroot<DocumentBatchWrite>*)p2);
+            FreeBatchWrite((gcroot<DocumentBatchWrite>*)p);
             delete((void*)p, 4u);
         }
     }
@@ -1038,8 +1023,8 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static void DynamoDb_BatchWrite_AddDocument(int p, sbyte* json)
     {
-        Document val = Document.FromJson(new string(json));
-        GetBatchWrite((gcroot<DocumentBatchWrite>*)p).AddDocumentToPut(val);
+        Document document = Document.FromJson(new string(json));
+        GetBatchWrite((gcroot<DocumentBatchWrite>*)p).AddDocumentToPut(document);
     }
     [SecuritySafeCritical]
     internal unsafe static Amazon.DynamoDBv2.DocumentModel.DocumentBatchWrite GetBatchWrite(gcroot<DocumentBatchWrite>* p)
@@ -1222,15 +1207,15 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static void ResizeString(std.basic_string* p, uint _New_size, sbyte _Ch)
     {
-        uint num = (uint)(*(int*)((byte*)p + 16));
-        if (_New_size <= num)
+        uint size = (uint)(*(int*)((byte*)p + 16));
+        if (_New_size <= size)
         {
             *(int*)((byte*)p + 16) = (int)_New_size;
             *((sbyte*)StringChars((std._String_val*)p) + _New_size) = 0;
         }
         else
         {
-            AppendString((std.basic_string*)p, _New_size - num, _Ch);
+            AppendString(p, _New_size - size, _Ch);
         }
     }
     /// <summary>
@@ -1239,17 +1224,17 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static string GetSasToken(MrUser* p, string name, string path)
     {
-        ServerInfoResponse3 val5 = GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56));
-        ServerData3 val13 = null;
-        List<ServerData3>.Enumerator enumerator = val5.Servers.GetEnumerator();
+        ServerInfoResponse3 serverInfo = GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56));
+        ServerData3 server = null;
+        List<ServerData3>.Enumerator enumerator = serverInfo.Servers.GetEnumerator();
         try
         {
             while (enumerator.MoveNext())
             {
-                ServerData3 val10 = enumerator.Current;
-                if (val10 != null && val10.Name == name)
+                ServerData3 candidate = enumerator.Current;
+                if (candidate != null && candidate.Name == name)
                 {
-                    val13 = val10;
+                    server = candidate;
                     break;
                 }
             }
@@ -1259,23 +1244,20 @@ internal partial class Module1 {
             enumerator.Dispose();
         }
         
-        if (val13 == null)
+        if (server == null)
         {
             Console.WriteLine("Error: No se encontró el servidor con el nombre especificado.");
             return "";
         }
         
-        string text7 = val13.Url + path;
-        string text8 = "rmsas";
-        string rmsas = val13.Rmsas;
         // Calls GenerateSasToken by reflection on the loaded server type with the URL plus path,
         // the literal "rmsas", and that server's Rmsas value.
-        string text3 = GetServerType((gcroot<Type>*)((byte*)p + 40))
+        string token = GetServerType((gcroot<Type>*)((byte*)p + 40))
             .GetMethod("GenerateSasToken")
-            .Invoke(GetServerInstance((gcroot<object>*)((byte*)p + 44)), new object[3] { text7, text8, rmsas })
+            .Invoke(GetServerInstance((gcroot<object>*)((byte*)p + 44)), new object[3] { server.Url + path, "rmsas", server.Rmsas })
             .ToString();
         Console.WriteLine("Token SAS generado");
-        return text3;
+        return token;
     }
     [SecuritySafeCritical]
     internal unsafe static ServerInfoResponse3 GetServerInfo(gcroot<ServerInfoResponse3>* p)
@@ -1299,7 +1281,7 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static string ListFiles(MrUser* p, string key)
     {
-        List<Entrada> val5 = new List<Entrada>();
+        List<Entrada> entries = new List<Entrada>();
         try
         {
             // Checks the login flag at offset 36 before building credentials. A signed-out user
@@ -1308,42 +1290,41 @@ internal partial class Module1 {
             {
                 throw new System.Exception("El usuario no esta autentificado");
             }
-            AmazonS3Client val11 = new AmazonS3Client(GetAwsCredentials((MrUser*)p), GetRegion((gcroot<RegionEndpoint>*)((byte*)p + 4)));
-            ListObjectsV2Request val12 = new ListObjectsV2Request();
-            val12.BucketName = "mrapp";
-            val12.Prefix = string.Format("{0}/{1}", GetString((gcroot<string>*)((byte*)p + 20)), key);
+            AmazonS3Client client = new AmazonS3Client(GetAwsCredentials(p), GetRegion((gcroot<RegionEndpoint>*)((byte*)p + 4)));
+            ListObjectsV2Request request = new ListObjectsV2Request();
+            request.BucketName = "mrapp";
+            request.Prefix = string.Format("{0}/{1}", GetString((gcroot<string>*)((byte*)p + 20)), key);
             // The company name plus the separating slash is cut from each key. For example,
             // company "abc" gives prefixLen 4, so "abc/docs/a.txt" is reported as "docs/a.txt".
             int prefixLen = GetString((gcroot<string>*)((byte*)p + 20)).Length + 1;
-            ListObjectsV2Response val13 = null;
+            ListObjectsV2Response response = null;
             do
             {
-                val13 = val11.ListObjectsV2(val12);
-                foreach (Amazon.S3.Model.S3Object val14 in val13.S3Objects ?? new List<Amazon.S3.Model.S3Object>())
+                response = client.ListObjectsV2(request);
+                foreach (Amazon.S3.Model.S3Object s3Object in response.S3Objects ?? new List<Amazon.S3.Model.S3Object>())
                 {
-                    Entrada val15 = new Entrada();
-                    val15.name = val14.Key.Substring(prefixLen);
+                    Entrada entry = new Entrada();
+                    entry.name = s3Object.Key.Substring(prefixLen);
                     // Times use the sortable "s" format, for example 2024-01-31T13:45:00, with no
                     // time zone suffix.
-                    val15.modified = val14.LastModified.Value.ToString("s");
-                    long size = val14.Size.Value;
-                    val15.size = ((object)size).ToString();
-                    val15.etag = val14.ETag;
-                    val5.Add(val15);
+                    entry.modified = s3Object.LastModified.Value.ToString("s");
+                    entry.size = s3Object.Size.Value.ToString();
+                    entry.etag = s3Object.ETag;
+                    entries.Add(entry);
                 }
                 
                 // The continuation token is carried into the next request, and the loop repeats
                 // while the response is truncated, so listings longer than one page are complete.
-                val12.ContinuationToken = val13.NextContinuationToken;
+                request.ContinuationToken = response.NextContinuationToken;
             }
-            while (val13.IsTruncated == true);
+            while (response.IsTruncated == true);
         }
-        catch (System.Exception ex22)
+        catch (System.Exception ex)
         {
-            return ex22.Message;
+            return ex.Message;
         }
         
-        return JsonConvert.SerializeObject((object)val5);
+        return JsonConvert.SerializeObject(entries);
     }
     /// <summary>
     /// Returns "[]" when no server info or server list is stored. Null entries are skipped, and a
@@ -1353,7 +1334,7 @@ internal partial class Module1 {
     {
         if (ReadServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56)) != null && GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56)).Servers != null)
         {
-            var val2 = new List<Dictionary<string, string>>();
+            var servers = new List<Dictionary<string, string>>();
             List<ServerData3>.Enumerator enumerator = GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56)).Servers.GetEnumerator();
             try
             {
@@ -1361,13 +1342,13 @@ internal partial class Module1 {
                 {
                     do
                     {
-                        ServerData3 val4 = enumerator.Current;
-                        if (val4 != null)
+                        ServerData3 server = enumerator.Current;
+                        if (server != null)
                         {
-                            Dictionary<string, string> val5 = new Dictionary<string, string>();
-                            val5["nombre"] = ((val4.Name == (string)null) ? "Unnamed" : val4.Name);
-                            val5["url"] = ((val4.Url == (string)null) ? "NoUrl" : val4.Url);
-                            val2.Add(val5);
+                            Dictionary<string, string> entry = new Dictionary<string, string>();
+                            entry["nombre"] = server.Name == null ? "Unnamed" : server.Name;
+                            entry["url"] = server.Url == null ? "NoUrl" : server.Url;
+                            servers.Add(entry);
                         }
                     }
                     while (enumerator.MoveNext());
@@ -1377,7 +1358,7 @@ internal partial class Module1 {
             {
                 enumerator.Dispose();
             }
-            return JsonConvert.SerializeObject((object)val2);
+            return JsonConvert.SerializeObject(servers);
         }
         return "[]";
     }
@@ -1419,21 +1400,20 @@ internal partial class Module1 {
             return false;
         }
         
-        ServerInfoResponse3 val4 = GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56));
-        if (val4.ServerInfo != null)
+        ServerInfoResponse3 serverInfo = GetServerInfo((gcroot<ServerInfoResponse3>*)((byte*)p + 56));
+        if (serverInfo.ServerInfo != null)
         {
-            string text2 = val4.ServerInfo.Url;
             // An empty URL is treated like missing server info, so the machine is reported as not
             // configured as a server.
-            if (text2 != "")
+            if (serverInfo.ServerInfo.Url != "")
             {
                 return (bool)GetServerType((gcroot<Type>*)((byte*)p + 40))
                     .GetMethod("LevantaServidor3")
                     .Invoke(GetServerInstance((gcroot<object>*)((byte*)p + 44)), new object[4]
                     {
-                        val4.ServerInfo.Url,
+                        serverInfo.ServerInfo.Url,
                         "rmsal",
-                        val4.ServerInfo.Rmsal,
+                        serverInfo.ServerInfo.Rmsal,
                         RedirectTo
                     });
             }
@@ -1461,8 +1441,7 @@ internal partial class Module1 {
     /// </summary>
     internal unsafe static string HashValue(MrUser* p, string value)
     {
-        byte[] array9 = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(value));
-        return Convert.ToBase64String(array9);
+        return Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(value)));
     }
     [SecurityCritical]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -1499,7 +1478,7 @@ internal partial class Module1 {
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockInitialized()
     {
-        return (GetLockObject() != null) ? true : false;
+        return GetLockObject() != null;
     }
     /// <summary>
     /// The first reference creates the lock object and resets the count, and each later caller only
@@ -1605,49 +1584,49 @@ internal partial class Module1 {
             {
                 try
                 {
-                    void** ptr = (void**)DecodePointer((void*)*__ponexitbegin_e);
-                    void** ptr2 = (void**)DecodePointer((void*)*__ponexitend_e);
-                    int num = (int)((byte*)ptr2 - (byte*)ptr);
+                    void** begin = (void**)DecodePointer(*__ponexitbegin_e);
+                    void** end = (void**)DecodePointer(*__ponexitend_e);
+                    int usedBytes = (int)((byte*)end - (byte*)begin);
                     // The list is full when its capacity minus one is below the slot count in use;
                     // the byte distance between the decoded begin and end pointers is divided by 4
                     // to get that count.
-                    if (*__pexit_list_size - 1 < (uint)num >> 2)
+                    if (*__pexit_list_size - 1 < (uint)usedBytes >> 2)
                     {
                         try
                         {
                             // Normal growth adds min(size, 512) slots. The byte request is the
                             // current bytes plus min(current bytes, 2048). For example, 32 slots
                             // is 128 bytes, so the request is 256 bytes and the size becomes 64.
-                            uint num2 = *__pexit_list_size * 4;
-                            uint num3 = ((num2 < 2048) ? num2 : 2048);
-                            System.IntPtr val = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(new IntPtr((void*)ptr), new IntPtr((int)(num2 + num3)));
+                            uint bytes = *__pexit_list_size * 4;
+                            uint extraBytes = ((bytes < 2048) ? bytes : 2048);
+                            System.IntPtr block = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(bytes + extraBytes)));
                             // Re-derive the end pointer from the saved byte offset, because
                             // ReAllocHGlobal may move the block and the old pointers would then
                             // dangle.
-                            ptr2 = (void**)((byte*)val.ToPointer() + num);
-                            ptr = (void**)val.ToPointer();
-                            uint num4 = *__pexit_list_size;
-                            uint num5 = ((num4 < 512) ? num4 : 512);
-                            *__pexit_list_size = num4 + num5;
+                            end = (void**)((byte*)block.ToPointer() + usedBytes);
+                            begin = (void**)block.ToPointer();
+                            uint size = *__pexit_list_size;
+                            uint extraSlots = ((size < 512) ? size : 512);
+                            *__pexit_list_size = size + extraSlots;
                         }
                         catch (System.OutOfMemoryException)
                         {
                             // If the large growth throws OutOfMemoryException, retry with a much
                             // smaller request so a registration can still succeed under memory
                             // pressure.
-                            System.IntPtr val2 = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(new IntPtr((void*)ptr), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
+                            System.IntPtr block = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
                             // Shift the end pointer by the same amount the block moved, so it
                             // keeps pointing just past the last used slot.
-                            ptr2 = (void**)((byte*)ptr2 + ((byte*)val2.ToPointer() - (byte*)ptr));
-                            ptr = (void**)val2.ToPointer();
+                            end = (void**)((byte*)end + ((byte*)block.ToPointer() - (byte*)begin));
+                            begin = (void**)block.ToPointer();
                             *__pexit_list_size = *__pexit_list_size + 2;
                         }
                     }
-                    *ptr2 = (void*)func;
-                    ptr2++;
+                    *end = (void*)func;
+                    end++;
                     result = func;
-                    *__ponexitbegin_e = (void**)EncodePointer((void*)ptr);
-                    *__ponexitend_e = (void**)EncodePointer((void*)ptr2);
+                    *__ponexitbegin_e = (void**)EncodePointer(begin);
+                    *__ponexitend_e = (void**)EncodePointer(end);
                 }
                 catch (System.OutOfMemoryException)
                 {
@@ -1673,12 +1652,11 @@ internal partial class Module1 {
     {
         // Starts the exit list with 128 bytes, which is 32 four-byte slots. Begin and end start
         // out equal, meaning the list is empty.
-        bool flag = InitLock();
         int result = 0;
-        if (flag)
+        if (InitLock())
         {
-            System.IntPtr val = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            __onexitbegin_m = (void**)EncodePointer(val.ToPointer());
+            System.IntPtr block = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            __onexitbegin_m = (void**)EncodePointer(block.ToPointer());
             __onexitend_m = __onexitbegin_m;
             __exit_list_size_m = 32u;
             result = 1;
@@ -1690,10 +1668,10 @@ internal partial class Module1 {
     [SecurityCritical]
     internal unsafe static int _initatexit_app_domain()
     {
-        if ((InitLock() ? 1 : 0) != 0)
+        if (InitLock())
         {
-            System.IntPtr val = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (void**)EncodePointer(val.ToPointer());
+            System.IntPtr block = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (void**)EncodePointer(block.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }
@@ -1722,8 +1700,7 @@ internal partial class Module1 {
     {
         // Builds the Guid from the native layout: a 4-byte field, two 2-byte fields, then 8 single
         // bytes, at offsets 0, 4, 6 and 8 to 15.
-        System.Guid result = new Guid(*(uint*)guid, *(ushort*)((byte*)guid + 4), *(ushort*)((byte*)guid + 6), *((byte*)guid + 8), *((byte*)guid + 9), *((byte*)guid + 10), *((byte*)guid + 11), *((byte*)guid + 12), *((byte*)guid + 13), *((byte*)guid + 14), *((byte*)guid + 15));
-        return result;
+        return new Guid(*(uint*)guid, *(ushort*)((byte*)guid + 4), *(ushort*)((byte*)guid + 6), *((byte*)guid + 8), *((byte*)guid + 9), *((byte*)guid + 10), *((byte*)guid + 11), *((byte*)guid + 12), *((byte*)guid + 13), *((byte*)guid + 14), *((byte*)guid + 15));
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool __scrt_is_safe_for_managed_code()
@@ -1753,7 +1730,7 @@ internal partial class Module1 {
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return ((CanInitializeAppDomain() && !appDomainInitialized) || (CanInitializeProcess() && !processInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_not_initialized)) ? true : false;
+        return (CanInitializeAppDomain() && !appDomainInitialized) || (CanInitializeProcess() && !processInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_not_initialized);
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
@@ -1831,9 +1808,9 @@ internal partial class Module1 {
         // events fire. The final shared teardown runs only when this was the last reference.
         if (uninitializeRegistered != 0 && Interlocked.Exchange(ref uninitializeDone, 1) == 0)
         {
-            bool num = Interlocked.Decrement(ref moduleRefCount) == 0;
+            bool lastReference = Interlocked.Decrement(ref moduleRefCount) == 0;
             RunAppExitCallbacks();
-            if (num)
+            if (lastReference)
             {
                 UninitializeDefaultDomain();
             }
@@ -1846,9 +1823,9 @@ internal partial class Module1 {
     {
         try
         {
-            bool num = Interlocked.Decrement(ref moduleRefCount) == 0;
+            bool lastReference = Interlocked.Decrement(ref moduleRefCount) == 0;
             RunAppExitCallbacks();
-            if (num)
+            if (lastReference)
             {
                 UninitializeDefaultDomain();
             }
@@ -1879,8 +1856,9 @@ internal partial class Module1 {
     internal unsafe static void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* p)
     {
         // The counter increment sits in a finally of a constrained region so it cannot be
-        // interrupted halfway. The flag then tells the catch blocks whether Cleanup must undo it.
-        bool flag = false;
+        // interrupted halfway. referenceAdded then tells the catch blocks whether Cleanup must undo
+        // it.
+        bool referenceAdded = false;
         System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -1892,7 +1870,7 @@ internal partial class Module1 {
             finally
             {
                 Interlocked.Increment(ref moduleRefCount);
-                flag = true;
+                referenceAdded = true;
             }
             // The stored message is updated by each stage before it runs, so a failure reports the
             // stage that was in progress.
@@ -1900,18 +1878,17 @@ internal partial class Module1 {
         }
         catch (System.Exception ex)
         {
-            System.Exception ex2 = ex;
-            if (flag)
+            if (referenceAdded)
             {
-                Cleanup(p, ex2);
+                Cleanup(p, ex);
             }
             // The message thrown is whatever stage text was stored last, with the original
             // exception attached as the inner exception.
-            ThrowModuleLoadException(GetString((gcroot<string>*)p), ex2);
+            ThrowModuleLoadException(GetString((gcroot<string>*)p), ex);
         }
         catch
         {
-            if (flag)
+            if (referenceAdded)
             {
                 Cleanup(p, null);
             }
