@@ -1,5 +1,5 @@
 // Does the host's part: an MrUser through the library's own constructor, signed in with the user
-// name and password of the command line, then one job of each group on the given item, file key
+// name and password of the command line, then one call of each kind on the given item, file key
 // and server name, and the end of the session.
 using System;
 using Newtonsoft.Json.Linq;

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Xunit;
 
-// Jobs of the native half: machine id, hashing, transfer buffers, string and stream helpers,
+// The native half: machine id, hashing, transfer buffers, string and stream helpers,
 // module start and unload, exit lists and the module lock.
 public unsafe class NativeTests
 {

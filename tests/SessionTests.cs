@@ -11,7 +11,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Jobs through a signed-in MrUser, against the DynamoDB/S3 stand-in (stubs/aws.sh).
+// Calls through a signed-in MrUser, against the DynamoDB/S3 stand-in (stubs/aws.sh).
 public unsafe class SessionTests : IDisposable
 {
     private readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
