@@ -2,6 +2,7 @@
 // name and password of the command line, then one call of each kind on the given item, file key
 // and server name, and the end of the session.
 using System;
+using Amazon.DynamoDBv2.DocumentModel;
 using Newtonsoft.Json.Linq;
 
 internal static unsafe class Example
@@ -29,7 +30,7 @@ internal static unsafe class Example
             string pk = (string)item["pk"], sk = (string)item["sk"];
             Console.WriteLine("PutItem: " + Module1.PutItem(user, args[2]));
             Console.WriteLine("GetItem: " + Module1.GetItem(user, pk, sk));
-            Console.WriteLine("QueryItems: " + Module1.QueryItems(user, 5, pk, sk.Substring(0, 1), null));
+            Console.WriteLine("QueryItems: " + Module1.QueryItems(user, (int)QueryOperator.BeginsWith, pk, sk.Substring(0, 1), null));
             Console.WriteLine("ListFiles: " + Module1.ListFiles(user, args[3]));
             Console.WriteLine("ServerList: " + Module1.GetServerList(user));
             Console.WriteLine("SasToken: " + Module1.GetSasToken(user, args[4], "api"));

@@ -651,7 +651,7 @@ internal partial class Module1 {
             // than one partition.
             filter.AddCondition("pk", QueryOperator.Equal, pkValues);
             
-            if (operation != 6)
+            if (operation != (int)QueryOperator.Between)
             {
                 DynamoDBEntry[] skValues = new DynamoDBEntry[1];
                 skValues[0] = (Primitive)sk1;

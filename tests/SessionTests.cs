@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Amazon.DynamoDBv2;
+using Amazon.DynamoDBv2.DocumentModel;
 using Amazon.DynamoDBv2.Model;
 using Amazon.S3;
 using Xunit;
@@ -93,12 +94,12 @@ public unsafe class SessionTests : IDisposable
         {
             Module1.PutItem(user, "{\"pk\":\"" + pk + "\",\"sk\":\"" + sk + "\"}");
         }
-        Assert.Equal(1, Count(Module1.QueryItems(user, 0, pk, "2024-02", null)));
-        Assert.Equal(2, Count(Module1.QueryItems(user, 5, pk, "2024", null)));
-        string between = Module1.QueryItems(user, 6, pk, "2024-02", "2025-01");
+        Assert.Equal(1, Count(Module1.QueryItems(user, (int)QueryOperator.Equal, pk, "2024-02", null)));
+        Assert.Equal(2, Count(Module1.QueryItems(user, (int)QueryOperator.BeginsWith, pk, "2024", null)));
+        string between = Module1.QueryItems(user, (int)QueryOperator.Between, pk, "2024-02", "2025-01");
         Assert.Equal(2, Count(between));
         Assert.Matches("^\\[\\s*\\{[^\\]]*2024-02[^\\]]*\\}\\s*,\\{[^\\]]*2025-01[^\\]]*\\}\\s*\\]\\s*$", between);
-        Assert.Equal("[" + Environment.NewLine + "]" + Environment.NewLine, Module1.QueryItems(user, 0, pk, "1999", null));
+        Assert.Equal("[" + Environment.NewLine + "]" + Environment.NewLine, Module1.QueryItems(user, (int)QueryOperator.Equal, pk, "1999", null));
     }
 
     private static int Count(string json) => Newtonsoft.Json.Linq.JArray.Parse(json).Count;
@@ -120,7 +121,7 @@ public unsafe class SessionTests : IDisposable
         Assert.Equal("Ok", Module1.ExecuteBatch((DynamoDbBatchWrite*)batch));
         Module1.DynamoDb_BatchWrite_Free(batch);
         Module1.DynamoDb_BatchWrite_Free(0);
-        Assert.Equal(2, Count(Module1.QueryItems(user, 0, pk, "1", null)) + Count(Module1.QueryItems(user, 0, pk, "2", null)));
+        Assert.Equal(2, Count(Module1.QueryItems(user, (int)QueryOperator.Equal, pk, "1", null)) + Count(Module1.QueryItems(user, (int)QueryOperator.Equal, pk, "2", null)));
     }
 
     [Fact]
